@@ -408,7 +408,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     {
                         using (Ping ping = new Ping())
                         {
-                            PingReply reply = ping.Send("8.8.8.8");
+                            PingReply reply = ping.Send(SettingsService.Instance.PingAddress);
                             success = (reply.Status == IPStatus.Success);
                         }
                     }
@@ -450,7 +450,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 {
                     syncFromRemoteDatabase = false;
 
-                    System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(SettingsService.Instance.Language.Equals("Italian") ? "it-IT" : "en-EN");
+                    System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(SettingsService.Instance.Language.Equals("Italian") ? "it-IT" : "en-US");
                     string lastSyncDateMessage = SettingsData.LastSynchronizationUtc.ToString("D", ci);
                     double diffInDays = (DateTime.UtcNow - SettingsData.LastSynchronizationUtc).TotalDays;
 
@@ -1375,7 +1375,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 ret = cmbSearchResult.ExactMatch;
             else
             {
-                PumpCodesSearcheableList = PumpCodesList.Where(code => (code.FullItemDescription != null) && (code.FullItemDescription.Contains(e, StringComparison.OrdinalIgnoreCase))).ToList();
+                PumpCodesSearcheableList = PumpCodesList.Where(code => (code.FullItemDescription != null) && (code.FullItemDescription.IndexOf(e, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
 
                 if (PumpCodesSearcheableList.Count > 0)
                 {
@@ -1892,10 +1892,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
                         Process converte = new Process();
                         converte.StartInfo.FileName = Path.Combine(directoryName, program);
-                        converte.StartInfo.ArgumentList.Add("-o");
-                        converte.StartInfo.ArgumentList.Add(addr_min.ToString("X"));
-                        converte.StartInfo.ArgumentList.Add(Path.Combine(PathFileNameMot, file));
-                        converte.StartInfo.ArgumentList.Add(Path.Combine(PathFileNameMot, converted));
+                        converte.StartInfo.Arguments = string.Format("-o {0} \"{1}\" \"{2}\"", addr_min.ToString("X"), Path.Combine(PathFileNameMot, file), Path.Combine(PathFileNameMot, converted));
                         converte.StartInfo.UseShellExecute = false;
                         converte.StartInfo.CreateNoWindow = true;
                         converte.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
