@@ -801,43 +801,42 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             Utils.UnzipFile.Unzip(Path.GetFileName(result), Path.GetDirectoryName(result), tempFolderPath);
 
 
-            //check for binary file
-            var path_file_ZipDecompresed = Path.Combine(tempFolderPath, "smart_pump_configuration_file.bin");
+            //copy the unzipped files into the data folder first: the synchronization reads them there, not in the temporary folder deleted below
+            string sourceFolderPath = tempFolderPath;
 
+            string destinationFolderPath = SettingsDataService.Instance.DataFolder;
+
+            try
+            {
+                // Assicurati che la cartella di destinazione esista, altrimenti creala
+                if (!Directory.Exists(destinationFolderPath))
+                {
+                    Directory.CreateDirectory(destinationFolderPath);
+                }
+
+                // Ottieni tutti i file nella cartella di origine
+                string[] files = Directory.GetFiles(sourceFolderPath);
+
+                // Copia ciascun file nella cartella di destinazione
+                foreach (string file in files)
+                {
+                    string fileName = Path.GetFileName(file);
+                    string destinationFilePath = Path.Combine(destinationFolderPath, fileName);
+                    File.Copy(file, destinationFilePath, true);
+                }
+
+                Console.WriteLine("Files copied successfully.");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("An error occurred: " + ex.Message);
+            }
+
+            //check for binary file
+            var path_file_ZipDecompresed = Path.Combine(SettingsDataService.Instance.DataFolder, "smart_pump_configuration_file.bin");
 
             //procedi con la sincronizzazione
-            if (SynchronizeConfigurationDatabase(true, false, path_file_ZipDecompresed))
-            {
-                string sourceFolderPath = tempFolderPath;
-
-                string destinationFolderPath = SettingsDataService.Instance.DataFolder;
-
-                try
-                {
-                    // Assicurati che la cartella di destinazione esista, altrimenti creala
-                    if (!Directory.Exists(destinationFolderPath))
-                    {
-                        Directory.CreateDirectory(destinationFolderPath);
-                    }
-
-                    // Ottieni tutti i file nella cartella di origine
-                    string[] files = Directory.GetFiles(sourceFolderPath);
-
-                    // Copia ciascun file nella cartella di destinazione
-                    foreach (string file in files)
-                    {
-                        string fileName = Path.GetFileName(file);
-                        string destinationFilePath = Path.Combine(destinationFolderPath, fileName);
-                        File.Copy(file, destinationFilePath, true);
-                    }
-
-                    Console.WriteLine("Files copied successfully.");
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("An error occurred: " + ex.Message);
-                }
-            }
+            SynchronizeConfigurationDatabase(true, false, path_file_ZipDecompresed);
                 
             //Delete folder
             if (Directory.Exists(tempFolderPath))
