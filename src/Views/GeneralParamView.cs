@@ -84,9 +84,9 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             /// </summary>
             private void ResizeFormToShowAdvancedGroup()
             {
+                _view.AutoScaleMode = AutoScaleMode.Dpi;
                 _view.AutoScaleDimensions = new SizeF( //base size for the windows scaling (form set in 100%)
                     96F, 96F);
-                _view.AutoScaleMode = AutoScaleMode.Dpi;
                 _view.PerformAutoScale();
 
 
