@@ -412,7 +412,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                             success = (reply.Status == IPStatus.Success);
                         }
                     }
-                    catch (PingException)
+                    catch (Exception e) when (e is PingException || e is SocketException) // Mono throws SocketException for a name that does not resolve
                     {
                         success = false;
                     }
