@@ -316,7 +316,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
 
         private TForm WaitForDialog<TForm>() where TForm : Form
         {
-            _app.WaitFor(() => _app.Ui(() => _app.OpenForm<TForm>()?.Visible == true), 10000, typeof(TForm).Name);
+            _app.WaitFor(() => _app.Ui(() => Application.OpenForms.OfType<TForm>().Any(x => x.Visible)), 10000, typeof(TForm).Name);
             return _app.OpenForm<TForm>();
         }
 

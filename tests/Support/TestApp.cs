@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -37,7 +38,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
         private Process _server;
         private Process _drive;
         private int _httpPort;
+        private readonly BlockingCollection<bool> _windowRequests = new BlockingCollection<bool>();
+        private readonly ManualResetEventSlim _windowCreated = new ManualResetEventSlim();
+        private readonly ManualResetEventSlim _windowClosed = new ManualResetEventSlim();
         private Thread _uiThread;
+        private volatile bool _closeRequested;
 
         public TestApp()
         {
@@ -104,8 +109,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
             Stop(_drive);
             _drive = Start("python3", Quote(Path.Combine(Repo, "stubs", "drive", "drive.py")) + " --link " + DriveLink +
                 " --memory " + Quote(MemoryFile) + " --hw-code " + hwCode);
-            WaitFor(() => File.Exists(DriveLink) && File.Exists(MemoryFile) && new FileInfo(MemoryFile).Length == 0x100000,
-                10000, "the drive stand-in");
+            // The link appears once the memory file has been written.
+            WaitFor(() => File.Exists(DriveLink), 10000, "the drive stand-in");
         }
 
         public byte[] Memory() => File.ReadAllBytes(MemoryFile);
@@ -138,46 +143,76 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
 
         #region Main window
 
-        /// <summary>Starts a main window (closing the current one first) on a new UI thread.</summary>
+        /// <summary>
+        /// Starts a main window (closing the current one first). All the windows run one after the
+        /// other on one UI thread: Mono's WindowsFormsSynchronizationContext posts to the thread
+        /// that first used it.
+        /// </summary>
         public void Open()
         {
             Close();
-            MainView view = null;
-            var created = new ManualResetEventSlim();
-            _uiThread = new Thread(() =>
+            if (_uiThread == null)
             {
-                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                _uiThread = new Thread(() =>
                 {
-                    timer.Tick += (s, e) => AnswerDialogs();
-                    timer.Start();
                     Application.ThreadException += (s, e) => UiError = e.Exception;
-                    view = new MainView();
-                    view.HandleCreated += (s, e) => created.Set();
-                    try
-                    {
-                        Application.Run(view);
-                    }
-                    catch (Exception ex)
-                    {
-                        UiError = ex;
-                        created.Set();
-                    }
-                }
-            });
-            _uiThread.SetApartmentState(ApartmentState.STA);
-            _uiThread.IsBackground = true;
-            _uiThread.Start();
-            Assert.True(created.Wait(30000), "the main window was not created");
-            View = view;
+                    foreach (bool _ in _windowRequests.GetConsumingEnumerable()) RunWindow();
+                });
+                _uiThread.SetApartmentState(ApartmentState.STA);
+                _uiThread.IsBackground = true;
+                _uiThread.Start();
+            }
+            _windowCreated.Reset();
+            _windowClosed.Reset();
+            _windowRequests.Add(true);
+            Assert.True(_windowCreated.Wait(30000), "the main window was not created");
         }
 
-        /// <summary>Closes the main window (its closing handlers run) and waits for its UI thread to end.</summary>
+        private void RunWindow()
+        {
+            var context = new ApplicationContext();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) => AnswerDialogs();
+                // Under Mono, a window closed inside a nested message loop (the program runs
+                // Application.DoEvents for each log line) posts its quit message to its own
+                // destroyed handle, so Application.Run never returns: it is ended here.
+                timer.Tick += (s, e) =>
+                {
+                    if (!_closeRequested || View.IsHandleCreated) return;
+                    context.MainForm = null;
+                    Application.ExitThread();
+                };
+                timer.Start();
+                try
+                {
+                    _closeRequested = false;
+                    View = new MainView();
+                    View.HandleCreated += (s, e) => _windowCreated.Set();
+                    context.MainForm = View;
+                    IsOpen = true;
+                    Application.Run(context);
+                }
+                catch (Exception ex)
+                {
+                    UiError = ex;
+                }
+                finally
+                {
+                    IsOpen = false;
+                    _windowCreated.Set();
+                    _windowClosed.Set();
+                }
+            }
+        }
+
+        /// <summary>Closes the main window (its closing handlers run) and waits until it has gone.</summary>
         public void Close()
         {
-            if (_uiThread == null) return;
-            if (_uiThread.IsAlive) View.BeginInvoke((MethodInvoker)View.Close);
-            Assert.True(_uiThread.Join(30000), "the main window did not close");
-            _uiThread = null;
+            if (!IsOpen) return;
+            _closeRequested = true;
+            View.BeginInvoke((MethodInvoker)View.Close);
+            Assert.True(_windowClosed.Wait(30000), "the main window did not close; open: " + OpenFormNames());
         }
 
         /// <summary>Opens a main window again when a test has closed it.</summary>
@@ -197,7 +232,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
         /// <summary>An exception that escaped the program on the UI thread.</summary>
         public Exception UiError { get; private set; }
 
-        public bool IsOpen => _uiThread != null && _uiThread.IsAlive;
+        public bool IsOpen { get; private set; }
 
         /// <summary>Runs on the UI thread and waits for the result.</summary>
         public TResult Ui<TResult>(Func<TResult> func) => (TResult)View.Invoke(func);
@@ -282,6 +317,9 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
 
         #endregion
 
+        private static string OpenFormNames() =>
+            string.Join(", ", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + (x.IsDisposed ? " (disposed)" : "")));
+
         /// <summary>Polls the condition until it holds; fails with the log and the message boxes otherwise.</summary>
         public void WaitFor(Func<bool> condition, int timeoutMs, string what)
         {
@@ -299,10 +337,16 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
 
         public void Dispose()
         {
-            if (IsOpen) Close();
-            Stop(_drive);
-            Stop(_server);
-            try { Directory.Delete(WorkDir, true); } catch (IOException) { }
+            try
+            {
+                Close();
+            }
+            finally
+            {
+                Stop(_drive);
+                Stop(_server);
+                try { Directory.Delete(WorkDir, true); } catch (IOException) { }
+            }
         }
     }
 }
