@@ -119,24 +119,30 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         [Fact]
-        public void Synchronize_WithTheServer_AndWithTheServerStopped_KeepsThePumpList()
+        public void Synchronize_WithTheServer_ListsItsNewPump_AndWithTheServerStopped_KeepsThePumpList()
         {
-            int mark = _app.Log.Length;
-            _app.Ui(() => Menu("synchronizeWithJaltelioRepositoryToolStripMenuItem").PerformClick());
-            _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T("msg39")), 30000, "msg39");
-
-            _app.StopServer();
+            _app.BuildServer(_app.ServerDir, "E3000789");
             try
             {
-                mark = _app.Log.Length;
-                _app.Ui(() => Menu("synchronizeWithJaltelioRepositoryToolStripMenuItem").PerformClick());
-                _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T("msg38")), 30000, "msg38");
+                Synchronize("msg39");
+                WaitForPump("E3000789");
 
-                Assert.Equal(4, _app.PumpItems().Count);
+                _app.StopServer();
+                try
+                {
+                    Synchronize("msg38");
+                    Assert.Equal(5, _app.PumpItems().Count);
+                }
+                finally
+                {
+                    _app.StartServer();
+                }
             }
             finally
             {
-                _app.StartServer();
+                _app.BuildServer(_app.ServerDir, null);
+                Synchronize("msg39");
+                _app.WaitFor(() => _app.PumpItems().Count == 4, 10000, "the server's pumps");
             }
         }
 
@@ -164,19 +170,27 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         [Fact]
-        public void SynchronizeOffline_WithTheZip_UpdatesTheDatabase_AndCopiesTheConfFiles()
+        public void SynchronizeOffline_WithTheZip_ListsItsNewPump_AndCopiesTheConfFiles()
         {
             string confFile = Path.Combine(SettingsDataService.Instance.DataFolder, "X201_exm_main.hex");
             File.Delete(confFile);
-            int mark = _app.Log.Length, boxes = _app.Boxes.Count;
+            string offline = Path.Combine(_app.WorkDir, "offline");
+            _app.BuildServer(offline, "E4000999");
+            int boxes = _app.Boxes.Count;
+            try
+            {
+                _app.FileToChoose = Path.Combine(offline, "smart_pump_configuration_file.zip");
+                _app.Post(() => Menu("synchronizeWithOfflineRepositoryToolStripMenuItem").PerformClick());
+                _app.WaitForBox(TestApp.T("msg40"), boxes, 30000);
+                WaitForPump("E4000999");
 
-            _app.FileToChoose = Path.Combine(_app.ServerDir, "smart_pump_configuration_file.zip");
-            _app.Post(() => Menu("synchronizeWithOfflineRepositoryToolStripMenuItem").PerformClick());
-            _app.WaitForBox(TestApp.T("msg40"), boxes, 30000);
-            _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T("msg40")), 10000, "msg40 in the log");
-
-            Assert.True(File.Exists(confFile), "conf file copied into the data folder");
-            Assert.Equal(4, _app.PumpItems().Count);
+                Assert.True(File.Exists(confFile), "conf file copied into the data folder");
+            }
+            finally
+            {
+                Synchronize("msg39");
+                _app.WaitFor(() => _app.PumpItems().Count == 4, 10000, "the server's pumps");
+            }
         }
 
         [Fact]
@@ -305,6 +319,19 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         private ToolStripMenuItem Menu(string field) => _app.Field<ToolStripMenuItem>(field);
+
+        /// <summary>Tools > Synchronize with repository, until the log tells the result.</summary>
+        private void Synchronize(string resultKey)
+        {
+            int mark = _app.Log.Length;
+            _app.Ui(() => Menu("synchronizeWithJaltelioRepositoryToolStripMenuItem").PerformClick());
+            _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T(resultKey)), 30000, resultKey);
+        }
+
+        private void WaitForPump(string item)
+        {
+            _app.WaitFor(() => _app.PumpItems().Any(x => x.Item == item), 10000, item + " in the pump list");
+        }
 
         private ToolStripMenuItem LanguageItem(string language) =>
             (ToolStripMenuItem)Menu("languageToolStripMenuItem").DropDownItems[language.ToLower() + "ToolStripMenuItem"];

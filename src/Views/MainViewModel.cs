@@ -939,7 +939,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     });
                 }
 
-                PumpCodesSearcheableList = PumpCodesList;
+                PumpCodesSearcheableList = new List<PumpCodeBinding>(PumpCodesList);
                 PumpCodes = PumpCodesList;
                 PumpCodesSearcheable = PumpCodesSearcheableList;
                 CboPumpCodesEnabled = true;

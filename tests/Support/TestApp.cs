@@ -52,7 +52,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
             Environment.CurrentDirectory = WorkDir;
             ServerDir = Path.Combine(WorkDir, "server");
             MemoryFile = Path.Combine(WorkDir, "drive-memory.bin");
-            Run("python3", Quote(Path.Combine(Repo, "stubs", "configdb", "build.py")) + " " + Quote(ServerDir));
+            BuildServer(ServerDir, null);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -87,6 +87,24 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests.Support
         public static string T(string key) => Locale.Translations[key];
 
         #region Stand-ins
+
+        /// <summary>
+        /// Builds the served files into <paramref name="outDir"/> with a copy of stubs/configdb whose
+        /// database lists one more pump, <paramref name="extraItem"/> (on P101_esm_main.mot), when given.
+        /// </summary>
+        public void BuildServer(string outDir, string extraItem)
+        {
+            string configDb = Path.Combine(WorkDir, "configdb");
+            Run("cp", "-rT " + Quote(Path.Combine(Repo, "stubs", "configdb")) + " " + Quote(configDb));
+            if (extraItem != null)
+            {
+                string database = Path.Combine(configDb, "database.json");
+                string text = File.ReadAllText(database);
+                File.WriteAllText(database, text.Insert(text.IndexOf('[') + 1, "\n  {\"DataType\": \"ESM\", \"Item\": \"" + extraItem +
+                    "\", \"Description\": \"New pump\", \"ConfFile\": \"P101_esm_main.mot\", \"Drive\": \"DRV-NEW\", \"ChkSum\": 0},"));
+            }
+            Run("python3", Quote(Path.Combine(configDb, "build.py")) + " " + Quote(outDir));
+        }
 
         public void StartServer()
         {
