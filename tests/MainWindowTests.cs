@@ -263,16 +263,48 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         [Fact]
-        public void ExmUpload_FromTheMainWindow_WritesTheHexFileIntoTheDrive()
+        public void ExmUpload_StoppedByTheUser_ThenRunAgain_ErasesAndWritesTheHexFileIntoTheDrive()
         {
-            SelectPump("E2000456");
-            int boxes = _app.Boxes.Count;
-            _app.Post(() => _app.Field<Button>("btnStartFirmwareUpload").PerformClick());
-            _app.WaitForBox(TestApp.T("mvFwUpUploadFileSuccess"), boxes, UploadTimeoutMs);
-
+            string confFile = Path.Combine(SettingsDataService.Instance.DataFolder, "X201_exm_main.hex");
             HexFile hex = HexFile.Parse(Path.Combine(_app.ServerDir, "X201_exm_main.hex"), 0x100000);
             int start = (int)hex.StartAddress, length = (int)(hex.EndAddress - hex.StartAddress) + 1;
-            Assert.Equal(hex.RawImage.Skip(start).Take(length), _app.Memory().Skip(start).Take(length));
+            byte[] other = Firmware.Pattern(0x8000, 3);
+            SelectPump("E2000456");
+
+            // Other data at the same address, stopped after its first pages: the run that follows
+            // can only write its own data over them once their blocks are erased.
+            File.WriteAllLines(confFile, Firmware.IntelHex(start, other));
+            try
+            {
+                int stopBoxes = _app.Boxes.Count;
+                _app.Post(() => _app.Field<Button>("btnStartFirmwareUpload").PerformClick());
+                _app.WaitFor(() => _app.Ui(() => _app.ViewModel.ProgramUploadProgress) > 0, UploadTimeoutMs, "the upload progress");
+                _app.Post(() => _app.Field<Button>("btnStartFirmwareUpload").PerformClick());
+                _app.WaitForBox(TestApp.T("mvStopUpload"), stopBoxes, 10000);
+                _app.WaitFor(() => _app.Ui(() => _app.ViewModel.MenuGroupEnabled), UploadTimeoutMs, "the end of the stopped upload");
+
+                byte[] stopped = _app.Memory();
+                Assert.Equal(other[0], stopped[start]);
+                Assert.Equal(0xFF, stopped[start + other.Length - 1]);
+            }
+            finally
+            {
+                File.Copy(Path.Combine(_app.ServerDir, "X201_exm_main.hex"), confFile, true);
+            }
+
+            // The stopped upload left the drive in its bootloader: Force update goes on without the Modbus echo.
+            SettingsService.Instance.ForceUpdate = true;
+            try
+            {
+                int boxes = _app.Boxes.Count;
+                _app.Post(() => _app.Field<Button>("btnStartFirmwareUpload").PerformClick());
+                _app.WaitForBox(TestApp.T("mvFwUpUploadFileSuccess"), boxes, UploadTimeoutMs);
+                Assert.Equal(hex.RawImage.Skip(start).Take(length), _app.Memory().Skip(start).Take(length));
+            }
+            finally
+            {
+                SettingsService.Instance.ForceUpdate = false;
+            }
         }
 
         [Fact]

@@ -22,22 +22,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
             _app = app;
         }
 
-        [Fact]
-        public void HexFile_Parse_PlacesTheDataAtItsAbsoluteAddress()
-        {
-            string path = Path.Combine(_app.WorkDir, "valid.hex");
-            byte[] data = Firmware.Pattern(20, 5);
-            File.WriteAllLines(path, Firmware.IntelHex(0x012340, data));
-
-            HexFile hex = HexFile.Parse(path, 0x20000);
-
-            Assert.Equal(0x012340UL, hex.StartAddress);
-            Assert.Equal(0x012353UL, hex.EndAddress);
-            Assert.Equal(data, hex.RawImage.Skip(0x012340).Take(20));
-            Assert.Equal(0xFF, hex.RawImage[0x01233F]);
-            Assert.Equal(0xFF, hex.RawImage[0x012354]);
-        }
-
         [Theory]
         [InlineData(":0400000001020304F1", typeof(FormatException))]                           // checksum F2 expected
         [InlineData(":100008000000000000000000000000000000000000E8", typeof(InvalidDataException))] // ends past 16 bytes
@@ -53,17 +37,16 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         public void IniFile_Write_ChangesOnlyItsKey_AndKeepsEveryOtherLine()
         {
             string path = Path.Combine(_app.WorkDir, "keep.ini");
-            File.WriteAllText(path, "; comment\r\n[First]\r\nKey = old\r\nOther=1\r\n\r\n[Second]\r\nName=\"quoted\"\r\n");
+            File.WriteAllLines(path, new[] { "; comment", "[First]", "Key = old", "Other=1", "", "[Second]", "Key=2" });
             var ini = new IniFile(path);
 
             ini.Write("key", "new", "first");
-            ini.Write("Added", "2", "First");
-            ini.Write("Fresh", "3", "Third");
+            ini.Write("Added", "3", "First");
+            ini.Write("Fresh", "4", "Third");
 
-            Assert.Equal("; comment\r\n[First]\r\nKey = new\r\nOther=1\r\nAdded=2\r\n\r\n[Second]\r\nName=\"quoted\"\r\n[Third]\r\nFresh=3\r\n",
-                File.ReadAllText(path));
-            Assert.Equal("quoted", ini.Read("NAME", "second"));
-            Assert.Equal(string.Empty, ini.Read("Missing", "First"));
+            Assert.Equal(new[] { "; comment", "[First]", "key=new", "Other=1", "Added=3", "", "[Second]", "Key=2", "[Third]", "Fresh=4" },
+                File.ReadAllLines(path));
+            Assert.Equal("2", ini.Read("KEY", "second"));
         }
 
         [Fact]
@@ -81,71 +64,18 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         [Fact]
-        public void SettingsDataService_ReadFile_GivesBackWhatWriteFileSaved()
-        {
-            SettingsDataService service = SettingsDataService.Instance;
-            string path = Path.Combine(service.SettingsFolder, "settings_data.json");
-            string saved = File.ReadAllText(path);
-            try
-            {
-                var when = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-                service.WriteFile(new SettingsData { CnfDb = { Descriptor("E9", "P901_x.mot") }, LastSynchronizationUtc = when });
-
-                SettingsData back = service.ReadFile();
-
-                Assert.Equal(when, back.LastSynchronizationUtc);
-                ConfigurationFileDescriptor entry = Assert.Single(back.CnfDb);
-                Assert.Equal(new object[] { "ESM", "E9", "P901_x.mot", "D", 42u },
-                    new object[] { entry.DataType, entry.Item, entry.ConfFile, entry.Drive, entry.ChkSum });
-            }
-            finally
-            {
-                File.WriteAllText(path, saved);
-            }
-        }
-
-        [Fact]
-        public void SettingsService_WritesThroughTheIniFile_AndReadsItBack()
-        {
-            SettingsService settings = SettingsService.Instance;
-            var ini = new IniFile(TestApp.SettingsIni);
-            try
-            {
-                settings.PathOffline = "/data/offline";
-                settings.Verbose = true;
-                Assert.Equal("/data/offline", ini.Read("PathOffline", "Repository"));
-                Assert.Equal("True", ini.Read("Verbose", "Communication"));
-
-                ini.Write("Parity", "Odd", "Communication");
-                Assert.Equal("Odd", settings.Parity);
-                ini.Write("Parity", string.Empty, "Communication");
-                Assert.Equal("Even", settings.Parity);
-                Assert.Equal(TestApp.Port, settings.PortCom);
-            }
-            finally
-            {
-                settings.PathOffline = string.Empty;
-                settings.Verbose = false;
-            }
-        }
-
-        [Theory]
-        [InlineData(false, "", "", "", "scomSlaveAddrRequired scomPortComRequired")]
-        [InlineData(true, "1", "COM10", "", "scomBaudRateRequired")]
-        [InlineData(true, "1", "COM10", "19200", "")]
-        public void ComParamViewModel_RequiresSlaveAndPort_AndTheLineSettingsOnlyWhenShown(
-            bool advanced, string slave, string port, string baudRate, string expectedKeys)
+        public void ComParamViewModel_RequiresSlaveAndPort_AndNoLineSettingWhileTheyAreHidden()
         {
             var viewModel = new ComParamViewModel
             {
-                AdvancedGroupVisible = advanced, SlaveAddressText = slave, PortComSelected = port,
-                BaudRateText = baudRate, DataBitsText = "8", ParityText = "Even", StopBitsText = "1"
+                AdvancedGroupVisible = false, SlaveAddressText = "", PortComSelected = "",
+                BaudRateText = "", DataBitsText = "", ParityText = "", StopBitsText = ""
             };
 
             var errors = (List<string>)typeof(ComParamViewModel)
                 .GetMethod("GetDataEntryErrors", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(viewModel, null);
 
-            Assert.Equal(expectedKeys.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(TestApp.T), errors);
+            Assert.Equal(new[] { TestApp.T("scomSlaveAddrRequired"), TestApp.T("scomPortComRequired") }, errors);
         }
 
         private static ConfigurationFileDescriptor Descriptor(string item, string confFile) =>

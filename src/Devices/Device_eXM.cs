@@ -13,29 +13,19 @@ using Pelritro.Jaltelio.Protocols;
 namespace Pelritro.Jaltelio.Devices
 {
     /// <summary>
-    /// Firmware upload into an eXM drive. The conf files (Intel HEX) are copied into a working folder,
-    /// then written into the drive flash: a Modbus message switches the drive to its bootloader
-    /// (Renesas R8C/M16C standard serial I/O), the 4 KiB blocks that each file touches are erased and
-    /// its 256-byte pages programmed, and the bootloader is left. Progress and log lines go to the
-    /// caller through the callbacks, which may be raised from a worker thread.
+    /// Firmware upload into an eXM drive: the conf files (Intel HEX) are copied into a working folder,
+    /// the drive is switched to its bootloader over Modbus, the 4 KiB blocks of each file are erased
+    /// and its 256-byte pages programmed. The callbacks may be raised from a worker thread.
     /// </summary>
     public class Device_eXM : IDisposable
     {
         #region Return codes
 
-        /// <summary>Result of CopyBinFiles and UploadFirmware.</summary>
         public enum eDevice_eXM_ReturnCode
         {
             eDevice_eXM_ReturnCode_OK = 0,
             eDevice_eXM_ReturnCode_BIN_FILES_CANT_REPLACE,
-            eDevice_eXM_ReturnCode_BIN_FILE_NOT_FOUND,
-            eDevice_eXM_ReturnCode_SERIAL_PORT_ERROR,
-            eDevice_eXM_ReturnCode_MODBUS_TIMEOUT,
-            eDevice_eXM_ReturnCode_BOOTLOADER_TIMEOUT,
-            eDevice_eXM_ReturnCode_ID_CHECK_ERROR,
-            eDevice_eXM_ReturnCode_ERASE_ERROR,
-            eDevice_eXM_ReturnCode_PROGRAM_ERROR,
-            eDevice_eXM_ReturnCode_HEX_FILE_ERROR,
+            eDevice_eXM_ReturnCode_UPLOAD_ERROR,
             eDevice_eXM_ReturnCode_STOPPED
         }
 
@@ -43,37 +33,20 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Constants
 
-        /// <summary>Address space of the drive (1 MiB), the HexFile buffer size.</summary>
         private const uint MemorySize = 0x100000;
         private const int BlockSize = 0x1000;
         private const int PageSize = 0x100;
 
-        /// <summary>SRD bit 7: the flash sequencer is ready.</summary>
         private const byte SrdReadyBit = 0x80;
         private const int VersionAnswerLength = 8;
         private const int StatusAnswerLength = 2;
         private const byte ExitAcknowledge = 0x06;
 
-        /// <summary>
-        /// Longest wait for the Modbus echo (8 bytes, under 10 ms each way at 9600 baud, plus the
-        /// drive's own answer time).
-        /// </summary>
         private const int ModbusAnswerTimeoutMs = 1000;
-
-        /// <summary>Time the drive takes to restart into its bootloader after the echo (as the ESM flow).</summary>
         private const int BootloaderStartDelayMs = 500;
-
-        /// <summary>Longest wait for a bootloader answer once the first wait is over.</summary>
         private const int AnswerTimeoutMs = 1000;
-
-        /// <summary>Longest busy time of a 4 KiB block erase (typically a few hundred ms).</summary>
         private const int EraseTimeoutMs = 5000;
-
-        /// <summary>Longest busy time of a page program (typically 10..15 ms).</summary>
         private const int ProgramTimeoutMs = 1000;
-
-        /// <summary>Pause between two lines of a simulated capture.</summary>
-        private const int CaptureLineDelayMs = 50;
 
         #endregion
 
@@ -103,32 +76,17 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Callbacks
 
-        /// <summary>An error to show in a message box.</summary>
         public event Action<string> MessageBoxErrorCallBack;
-
-        /// <summary>A new log line.</summary>
         public event Action<string> AppendLogEntryCallBack;
-
-        /// <summary>Replaces the text of a log line (old text, new text); OnPropertyChangedCallBack("Log") follows.</summary>
         public event Action<string, string> AppendLogEntryToReplaceCallBack;
-
-        /// <summary>Upload progress, 0..100 over all the pages of all the files.</summary>
         public event Action<int> ProgramUploadProgressCallBlack;
-
-        /// <summary>A property of the caller to refresh ("Log").</summary>
         public event Action<string> OnPropertyChangedCallBack;
 
         #endregion
 
         #region Init
 
-        /// <summary>
-        /// Upload through <paramref name="portCom"/>. The Modbus line uses <paramref name="baudRate"/>
-        /// and the data bits, parity and stop bits of the program settings (the ones the ESM flow
-        /// uses on the same line); the bootloader line uses Bootloader.SERIAL_*.
-        /// </summary>
-        /// <param name="binFolder">Working folder that receives the conf files to upload.</param>
-        /// <param name="forceUpdate">Go on to the bootloader when the drive does not answer over Modbus.</param>
+        /// <summary>The Modbus line uses the baud rate given and the line settings of the program.</summary>
         public Device_eXM(string portCom, string baudRate, string slaveAddress, string binFolder, bool forceUpdate)
         {
             _portCom = portCom;
@@ -145,30 +103,21 @@ namespace Pelritro.Jaltelio.Devices
         /// <summary>No line: for SimulateCaptureByReadingFromFile only.</summary>
         public Device_eXM()
         {
-            _portCom = string.Empty;
-            _baudRate = string.Empty;
-            _dataBits = string.Empty;
-            _parity = string.Empty;
-            _stopBits = string.Empty;
-            _slaveAddress = string.Empty;
-            _binFolder = string.Empty;
         }
 
         #endregion
 
         #region Properties
 
-        /// <summary>Set when the main window closes: a running upload or capture ends at the next page or line.</summary>
+        /// <summary>Set when the main window closes: a running upload or capture ends.</summary>
         public bool FormIsClosing
         {
-            get { return _formIsClosing; }
             set { _formIsClosing = value; }
         }
 
-        /// <summary>Set by the Stop button: a running upload ends at the next page with STOPPED.</summary>
+        /// <summary>Set by the Stop button: a running upload ends with STOPPED.</summary>
         public bool StopFirmwareUpload
         {
-            get { return _stopFirmwareUpload; }
             set { _stopFirmwareUpload = value; }
         }
 
@@ -178,38 +127,9 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Bin files
 
-        /// <summary>
-        /// Creates the working folder when absent, empties it and copies the listed conf files from
-        /// <paramref name="sourceFolder"/> into it; the list order is the upload order.
-        /// BIN_FILE_NOT_FOUND when a listed file is missing (logged), BIN_FILES_CANT_REPLACE when a
-        /// file of the working folder cannot be deleted or replaced.
-        /// </summary>
+        /// <summary>Empties the working folder and copies the conf files into it.</summary>
         public Tuple<eDevice_eXM_ReturnCode, string> CopyBinFiles(string sourceFolder, List<string> confFiles)
         {
-            _binFiles = null;
-
-            var names = (confFiles ?? new List<string>())
-                .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
-
-            var missing = names.Where(x => !File.Exists(Path.Combine(sourceFolder, x))).ToList();
-            if (names.Count == 0 || missing.Count > 0)
-            {
-                string text = names.Count == 0
-                    ? "No firmware file to upload."
-                    : "Firmware file(s) not found in " + sourceFolder + ": " + string.Join(", ", missing);
-                foreach (var name in missing)
-                {
-                    AppendLog("File not found: " + Path.Combine(sourceFolder, name));
-                }
-                if (names.Count == 0)
-                {
-                    AppendLog(text);
-                }
-                return Result(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BIN_FILE_NOT_FOUND, text);
-            }
-
             string current = _binFolder;
             try
             {
@@ -221,22 +141,12 @@ namespace Pelritro.Jaltelio.Devices
                     File.SetAttributes(file, FileAttributes.Normal);
                     File.Delete(file);
                 }
-                foreach (var directory in Directory.GetDirectories(_binFolder))
-                {
-                    current = directory;
-                    Directory.Delete(directory, true);
-                }
 
-                foreach (var name in names)
+                foreach (var name in confFiles)
                 {
                     current = Path.Combine(_binFolder, name);
                     File.Copy(Path.Combine(sourceFolder, name), current, true);
                 }
-            }
-            catch (FileNotFoundException ex)
-            {
-                AppendLog(ex.Message);
-                return Result(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BIN_FILE_NOT_FOUND, ex.Message);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
@@ -245,9 +155,9 @@ namespace Pelritro.Jaltelio.Devices
                 return Result(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BIN_FILES_CANT_REPLACE, text);
             }
 
-            _binFiles = names;
+            _binFiles = confFiles;
 
-            string copied = string.Format("{0} firmware file(s) ready in {1}: {2}", names.Count, _binFolder, string.Join(", ", names));
+            string copied = string.Format("{0} firmware file(s) ready in {1}: {2}", confFiles.Count, _binFolder, string.Join(", ", confFiles));
             AppendLog(copied);
             return Result(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_OK, copied);
         }
@@ -256,12 +166,7 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Firmware upload
 
-        /// <summary>
-        /// Writes the files of the working folder (in CopyBinFiles order) into the drive, off the
-        /// calling thread. All the files are read first, then one bootloader session programs them
-        /// all. Returns OK and a summary, STOPPED when stopped, or the error code and its reason
-        /// (also given to MessageBoxErrorCallBack). The serial port is closed at the end.
-        /// </summary>
+        /// <summary>Writes the copied files into the drive, off the calling thread.</summary>
         public Task<Tuple<eDevice_eXM_ReturnCode, string>> UploadFirmware()
         {
             return Task.Run(() => Upload());
@@ -269,7 +174,6 @@ namespace Pelritro.Jaltelio.Devices
 
         private Tuple<eDevice_eXM_ReturnCode, string> Upload()
         {
-            bool inBootloader = false;
             int pagesDone = 0;
             int totalPages = 0;
             int lastPercent = -1;
@@ -284,19 +188,17 @@ namespace Pelritro.Jaltelio.Devices
 
                 ThrowIfStopped(pagesDone, totalPages);
 
-                SwitchToBootloader(ParseSlaveAddress());
+                SwitchToBootloader(Convert.ToByte(_slaveAddress));
 
                 ThrowIfStopped(pagesDone, totalPages);
 
                 OpenLine(Bootloader.SERIAL_BAUD_RATE, Bootloader.SERIAL_DATA_BITS, Bootloader.SERIAL_PARITY, Bootloader.SERIAL_STOP_BIT);
-                inBootloader = true;
                 Thread.Sleep(BootloaderStartDelayMs);
 
                 ReadVersion();
                 CheckId();
 
-                // Blocks erased in this session: a block shared by two files is erased only once,
-                // before the first of them is programmed.
+                // A block shared by two files is erased only once, before the first of them is programmed.
                 var erasedBlocks = new HashSet<int>();
 
                 foreach (var image in images)
@@ -315,13 +217,10 @@ namespace Pelritro.Jaltelio.Devices
                         ReplaceProgressLine(ProgressText(image.Name, (i + 1) * 100 / image.Pages.Count));
                         Progress(pagesDone * 100 / totalPages, ref lastPercent);
                     }
-                    EndProgressLine(image.Pages.Count == 0
-                        ? string.Format("Programming {0}: no data to write", image.Name)
-                        : string.Format("Programming {0}: {1} pages written", image.Name, image.Pages.Count));
+                    EndProgressLine(string.Format("Programming {0}: {1} pages written", image.Name, image.Pages.Count));
                 }
 
                 ExitBootloader();
-                inBootloader = false;
                 _serialComm.Close();
 
                 Progress(100, ref lastPercent);
@@ -331,12 +230,12 @@ namespace Pelritro.Jaltelio.Devices
             }
             catch (UploadException ex)
             {
-                return EndWithError(ex.Code, ex.Message, inBootloader);
+                return EndWithError(ex.Code, ex.Message);
             }
             catch (Exception ex)
             {
-                return EndWithError(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_SERIAL_PORT_ERROR,
-                    string.Format("Firmware upload error on {0}: {1}", _portCom, ex.Message), inBootloader);
+                return EndWithError(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
+                    string.Format("Firmware upload error on {0}: {1}", _portCom, ex.Message));
             }
             finally
             {
@@ -344,60 +243,22 @@ namespace Pelritro.Jaltelio.Devices
             }
         }
 
-        /// <summary>
-        /// Ends a failed or stopped upload: the progress line tells where it stopped, the bootloader
-        /// is left when it was entered (best effort), and a failure is shown in a message box.
-        /// </summary>
-        private Tuple<eDevice_eXM_ReturnCode, string> EndWithError(eDevice_eXM_ReturnCode code, string text, bool inBootloader)
+        /// <summary>Closes the line; a failure (not a stop) is shown in a message box.</summary>
+        private Tuple<eDevice_eXM_ReturnCode, string> EndWithError(eDevice_eXM_ReturnCode code, string text)
         {
-            bool stopped = code == eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_STOPPED;
-
-            if (_progressLine != null)
-            {
-                int colon = _progressLine.LastIndexOf(": ", StringComparison.Ordinal);
-                EndProgressLine(_progressLine.Substring(0, colon) + (stopped ? ": stopped at " : ": failed at ") + _progressLine.Substring(colon + 2));
-            }
-
-            if (inBootloader)
-            {
-                try
-                {
-                    Drain();
-                    _serialComm.Write(Bootloader.BootloaderExitMessage());
-                    ReadAnswer(1, Device_eSM_Ex.LongDelayMs, Device_eSM_Ex.LongDelayMs);
-                }
-                catch (Exception)
-                {
-                    // Best effort: the port may be the cause of the failure.
-                }
-            }
             _serialComm.Close();
 
-            if (!stopped)
+            if (code != eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_STOPPED)
             {
                 MessageBoxErrorCallBack?.Invoke(text);
             }
             return Result(code, text);
         }
 
-        /// <summary>Parses the files to upload; a file that HexFile cannot read, or without data, is a HEX_FILE_ERROR.</summary>
         private List<FirmwareImage> LoadImages()
         {
-            List<string> names = _binFiles;
-            if (names == null)
-            {
-                names = Directory.Exists(_binFolder)
-                    ? Directory.GetFiles(_binFolder).Select(Path.GetFileName).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList()
-                    : new List<string>();
-            }
-            if (names.Count == 0)
-            {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BIN_FILE_NOT_FOUND,
-                    "No firmware file to upload in " + _binFolder + ".");
-            }
-
             var images = new List<FirmwareImage>();
-            foreach (var name in names)
+            foreach (var name in _binFiles)
             {
                 HexFile hex;
                 try
@@ -406,12 +267,7 @@ namespace Pelritro.Jaltelio.Devices
                 }
                 catch (Exception ex)
                 {
-                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_HEX_FILE_ERROR, name + ": " + ex.Message);
-                }
-
-                if (hex.StartAddress > hex.EndAddress)
-                {
-                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_HEX_FILE_ERROR, name + ": the file holds no data.");
+                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR, name + ": " + ex.Message);
                 }
 
                 images.Add(new FirmwareImage(name, hex));
@@ -419,20 +275,9 @@ namespace Pelritro.Jaltelio.Devices
             return images;
         }
 
-        private byte ParseSlaveAddress()
-        {
-            byte slave;
-            if (!byte.TryParse((_slaveAddress ?? string.Empty).Trim(), out slave))
-            {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_SERIAL_PORT_ERROR,
-                    "Invalid slave address: '" + _slaveAddress + "'.");
-            }
-            return slave;
-        }
-
         /// <summary>
         /// Modbus switch on the program's line settings; the drive echoes the message and restarts
-        /// into its bootloader. No (or a wrong) echo is a MODBUS_TIMEOUT, unless force update.
+        /// into its bootloader. No (or a wrong) echo is an error, unless force update.
         /// </summary>
         private void SwitchToBootloader(byte slave)
         {
@@ -452,7 +297,7 @@ namespace Pelritro.Jaltelio.Devices
 
                 if (!_forceUpdate)
                 {
-                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_MODBUS_TIMEOUT, text);
+                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR, text);
                 }
                 AppendLog(text + " Force update: going on with the bootloader.");
             }
@@ -464,9 +309,8 @@ namespace Pelritro.Jaltelio.Devices
         {
             if (!_serialComm.Open(_portCom, baudRate, dataBits, parity, stopBits))
             {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_SERIAL_PORT_ERROR,
-                    string.Format("Cannot open the serial port {0} ({1} baud, {2} data bits, parity {3}, {4} stop bit(s)).",
-                        _portCom, baudRate, dataBits, parity, stopBits));
+                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
+                    string.Format(Locale.Translations["mvSerialPortOpenError"], _portCom));
             }
         }
 
@@ -478,7 +322,7 @@ namespace Pelritro.Jaltelio.Devices
             byte[] answer = ReadAnswer(VersionAnswerLength, Device_eSM_Ex.LongDelayMs, AnswerTimeoutMs);
             if (answer.Length < VersionAnswerLength)
             {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BOOTLOADER_TIMEOUT,
+                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                     string.Format("No answer from the drive bootloader on {0} (version information).", _portCom));
             }
             AppendLog("Bootloader version: " + Bootloader.VersionInformationToString(answer));
@@ -494,7 +338,7 @@ namespace Pelritro.Jaltelio.Devices
             }
             if (!IsIdAccepted(state))
             {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_ID_CHECK_ERROR,
+                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                     string.Format("The drive bootloader refused the ID check (state {0}).", state));
             }
             AppendLog("ID check: " + state);
@@ -535,7 +379,7 @@ namespace Pelritro.Jaltelio.Devices
                 byte[] status = WaitReady(Device_eSM_Ex.LongDelayMs, EraseTimeoutMs, string.Format("the erase of block 0x{0:X6}", block));
                 if (Bootloader.EraseStatusRegStatus(status[0]) == eBootloaderEraseStatus.ERROR)
                 {
-                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_ERASE_ERROR,
+                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                         string.Format("Erase error at block 0x{0:X6} ({1}).", block, image.Name));
                 }
                 erasedBlocks.Add(block);
@@ -553,7 +397,7 @@ namespace Pelritro.Jaltelio.Devices
             byte[] status = WaitReady(Device_eSM_Ex.MediumDelayMs, ProgramTimeoutMs, string.Format("the program of page 0x{0:X6}", page));
             if (Bootloader.ProgramStatusRegStatus(status[0]) == eBootloaderProgramStatus.ERROR)
             {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_PROGRAM_ERROR,
+                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                     string.Format("Program error at page 0x{0:X6} ({1}).", page, image.Name));
             }
         }
@@ -585,7 +429,7 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Bootloader exchanges
 
-        /// <summary>Read status register: SRD, SRD1, read after <paramref name="firstDelayMs"/>.</summary>
+        /// <summary>Read status register: SRD, SRD1.</summary>
         private byte[] ReadStatus(int firstDelayMs)
         {
             Drain();
@@ -594,13 +438,13 @@ namespace Pelritro.Jaltelio.Devices
             byte[] answer = ReadAnswer(StatusAnswerLength, firstDelayMs, AnswerTimeoutMs);
             if (answer.Length < StatusAnswerLength)
             {
-                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BOOTLOADER_TIMEOUT,
+                throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                     string.Format("No answer from the drive bootloader on {0} (read status).", _portCom));
             }
             return answer;
         }
 
-        /// <summary>Reads the status until SRD tells ready (erase and program keep the sequencer busy).</summary>
+        /// <summary>Reads the status until SRD tells ready.</summary>
         private byte[] WaitReady(int firstDelayMs, int timeoutMs, string operation)
         {
             var watch = Stopwatch.StartNew();
@@ -609,7 +453,7 @@ namespace Pelritro.Jaltelio.Devices
             {
                 if (watch.ElapsedMilliseconds > timeoutMs)
                 {
-                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BOOTLOADER_TIMEOUT,
+                    throw new UploadException(eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_UPLOAD_ERROR,
                         "The drive bootloader stayed busy after " + operation + ".");
                 }
                 status = ReadStatus(Device_eSM_Ex.ShortDelayMs);
@@ -617,11 +461,7 @@ namespace Pelritro.Jaltelio.Devices
             return status;
         }
 
-        /// <summary>
-        /// Reads up to <paramref name="length"/> bytes: first after <paramref name="firstDelayMs"/>,
-        /// then every ShortDelayMs until they are all there or <paramref name="timeoutMs"/> has passed.
-        /// Returns what arrived (possibly nothing).
-        /// </summary>
+        /// <summary>Reads up to length bytes until they are all there or the time is over; returns what arrived.</summary>
         private byte[] ReadAnswer(int length, int firstDelayMs, int timeoutMs)
         {
             var answer = new List<byte>(length);
@@ -655,10 +495,7 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Capture simulation
 
-        /// <summary>
-        /// Gives each line of a text file of strings sent by an eXM drive to AppendLogEntryCallBack,
-        /// as a live capture would, off the calling thread. Returns a summary line.
-        /// </summary>
+        /// <summary>Gives each line of a capture file to AppendLogEntryCallBack, off the calling thread.</summary>
         public Task<string> SimulateCaptureByReadingFromFile(string path)
         {
             return Task.Run(() =>
@@ -667,22 +504,14 @@ namespace Pelritro.Jaltelio.Devices
                 int count = 0;
                 try
                 {
-                    using (var reader = new StreamReader(path))
+                    foreach (string line in File.ReadLines(path))
                     {
-                        string line;
-                        while ((line = reader.ReadLine()) != null && !IsStopRequested)
+                        if (IsStopRequested)
                         {
-                            if (line.Trim().Length == 0)
-                            {
-                                continue;
-                            }
-                            if (count > 0)
-                            {
-                                Thread.Sleep(CaptureLineDelayMs);
-                            }
-                            AppendLog(line);
-                            count++;
+                            break;
                         }
+                        AppendLog(line);
+                        count++;
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -715,7 +544,7 @@ namespace Pelritro.Jaltelio.Devices
             AppendLog(text);
         }
 
-        /// <summary>The caller replaces the text in its whole log, so each progress text appears once: a finished line gets a final text.</summary>
+        /// <summary>The caller replaces the text in its whole log, so each progress text appears once.</summary>
         private void ReplaceProgressLine(string text)
         {
             if (_progressLine == null || _progressLine == text)
@@ -751,14 +580,11 @@ namespace Pelritro.Jaltelio.Devices
 
         #region Dispose
 
-        /// <summary>Stops a running upload or capture and closes the serial port if open.</summary>
+        /// <summary>Stops a running upload or capture and closes the serial port.</summary>
         public void Dispose()
         {
             _stopFirmwareUpload = true;
-            if (_serialComm.IsOpen)
-            {
-                _serialComm.Close();
-            }
+            _serialComm.Close();
         }
 
         #endregion
@@ -767,7 +593,7 @@ namespace Pelritro.Jaltelio.Devices
 
         /// <summary>
         /// One file to upload: the 4 KiB blocks from StartAddress to EndAddress, and the 256-byte pages
-        /// of that range that hold something else than FFh (an all-FFh page is left erased).
+        /// of that range that hold something else than FFh.
         /// </summary>
         private class FirmwareImage
         {

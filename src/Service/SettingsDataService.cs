@@ -92,18 +92,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
         /// </summary>
         public eCreateFolder CreateFolders(int which)
         {
-            string folder;
-            switch (which)
-            {
-                case 1:
-                    folder = SettingsFolder;
-                    break;
-                case 2:
-                    folder = DataFolder;
-                    break;
-                default:
-                    throw new ArgumentOutOfRangeException("which", which, "1 for the settings folder, 2 for the data folder.");
-            }
+            string folder = which == 1 ? SettingsFolder : DataFolder;
 
             if (Directory.Exists(folder))
             {
@@ -161,52 +150,20 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
             catch (Exception ex)
             {
                 Console.WriteLine("SettingsDataService: cannot read " + SettingsDataFilePath + ": " + ex.Message);
-                data = null;
             }
 
-            if (data == null)
-            {
-                data = new SettingsData();
-            }
-
-            // Explicit nulls in the file must not leave the lists unset.
-            if (data.CnfDb == null)
-            {
-                data.CnfDb = new List<ConfigurationFileDescriptor>();
-            }
-
-            if (data.FwDb == null)
-            {
-                data.FwDb = new List<FirmwareFileDescriptor>();
-            }
-
-            return data;
+            return data ?? new SettingsData();
         }
 
         /// <summary>
-        /// Saves SettingsData as JSON. The text goes to a temporary file first, so a failed write
-        /// never leaves a half-written file behind.
+        /// Saves SettingsData as JSON.
         /// </summary>
         public void WriteFile(SettingsData data)
         {
-            if (data == null)
-            {
-                throw new ArgumentNullException("data");
-            }
-
             lock (_fileLock)
             {
                 Directory.CreateDirectory(SettingsFolder);
-
-                string tempPath = SettingsDataFilePath + ".tmp";
-                File.WriteAllText(tempPath, JsonConvert.SerializeObject(data, _jsonSettings), new UTF8Encoding(false));
-
-                if (File.Exists(SettingsDataFilePath))
-                {
-                    File.Delete(SettingsDataFilePath);
-                }
-
-                File.Move(tempPath, SettingsDataFilePath);
+                File.WriteAllText(SettingsDataFilePath, JsonConvert.SerializeObject(data, _jsonSettings), new UTF8Encoding(false));
             }
         }
 
@@ -220,21 +177,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
         /// </summary>
         public List<ConfigurationFileDescriptor> CheckDuplicates(List<ConfigurationFileDescriptor> list)
         {
-            if (list == null)
-            {
-                throw new ArgumentNullException("list");
-            }
-
             var seen = new HashSet<Tuple<string, string>>();
             var duplicates = new List<ConfigurationFileDescriptor>();
 
             foreach (ConfigurationFileDescriptor desc in list)
             {
-                if (desc == null)
-                {
-                    continue;
-                }
-
                 if (!seen.Add(Tuple.Create(desc.Item, desc.ConfFile)))
                 {
                     duplicates.Add(desc);
@@ -265,17 +212,12 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
 
         private static List<ConfigurationFileDescriptor> DistinctBy(List<ConfigurationFileDescriptor> list, Func<ConfigurationFileDescriptor, string> key)
         {
-            if (list == null)
-            {
-                throw new ArgumentNullException("list");
-            }
-
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var result = new List<ConfigurationFileDescriptor>();
 
             foreach (ConfigurationFileDescriptor desc in list)
             {
-                if (desc != null && seen.Add(key(desc) ?? string.Empty))
+                if (seen.Add(key(desc) ?? string.Empty))
                 {
                     result.Add(desc);
                 }
@@ -312,13 +254,9 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
             switch (extension.ToLowerInvariant())
             {
                 case "mot":
-                case "s19":
-                case "srec":
                     return "Motorola S-record";
                 case "hex":
                     return "Intel HEX";
-                case "bin":
-                    return "binary image";
                 default:
                     return extension.ToUpperInvariant() + " file";
             }

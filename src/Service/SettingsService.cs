@@ -42,8 +42,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
             get { return _instance.Value; }
         }
 
-        private readonly object _fileLock = new object();
-
         private SettingsService()
         {
             SettingsFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), SETTINGS_FILE_NAME);
@@ -203,29 +201,12 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
         #region Read and write
 
         /// <summary>
-        /// The value of a key, or the default when the file, the key or its value is missing or
-        /// the file cannot be read.
+        /// The value of a key, or the default when the file, the key or its value is missing.
         /// </summary>
         private string ReadString(string key, string section, string defaultValue)
         {
-            try
-            {
-                lock (_fileLock)
-                {
-                    if (!File.Exists(SettingsFilePath))
-                    {
-                        return defaultValue;
-                    }
-
-                    string value = new IniFile(SettingsFilePath).Read(key, section);
-                    return string.IsNullOrEmpty(value) ? defaultValue : value;
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("SettingsService: cannot read " + section + "/" + key + ": " + ex.Message);
-                return defaultValue;
-            }
+            string value = new IniFile(SettingsFilePath).Read(key, section);
+            return string.IsNullOrEmpty(value) ? defaultValue : value;
         }
 
         /// <summary>
@@ -234,31 +215,12 @@ namespace Pelritro.Jaltelio.Commissining.App.Service
         private bool ReadBool(string key, string section)
         {
             bool value;
-            return bool.TryParse(ReadString(key, section, string.Empty).Trim(), out value) && value;
+            return bool.TryParse(ReadString(key, section, string.Empty), out value) && value;
         }
 
-        /// <summary>
-        /// Writes a key at once, creating settings.ini when it does not exist. A failure is only
-        /// written to the console.
-        /// </summary>
         private void WriteString(string key, string value, string section)
         {
-            try
-            {
-                lock (_fileLock)
-                {
-                    if (!File.Exists(SettingsFilePath))
-                    {
-                        File.CreateText(SettingsFilePath).Close();
-                    }
-
-                    new IniFile(SettingsFilePath).Write(key, value ?? string.Empty, section);
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("SettingsService: cannot write " + section + "/" + key + ": " + ex.Message);
-            }
+            new IniFile(SettingsFilePath).Write(key, value, section);
         }
 
         private void WriteBool(string key, bool value, string section)

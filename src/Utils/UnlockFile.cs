@@ -9,9 +9,8 @@ using System.Text;
 namespace Pelritro.Jaltelio.Commissining.App.Utils
 {
 	/// <summary>
-	/// Finds the other processes that hold files of a folder open, and clears the folder by ending
-	/// them. On Linux the open files come from /proc/&lt;pid&gt;/fd and /proc/&lt;pid&gt;/maps;
-	/// on Windows from the Restart Manager. This process is never reported nor ended.
+	/// Finds the other processes that hold files of a folder open (Windows Restart Manager), and
+	/// clears the folder by ending them. This process is never reported nor ended.
 	/// </summary>
 	public static class UnlockFile
 	{
@@ -23,17 +22,10 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 		/// </summary>
 		public static string GetProcess(string folder)
 		{
-			string fullFolder = FullFolderPath(folder);
-			if (fullFolder == null || !Directory.Exists(fullFolder)) return string.Empty;
+			string fullFolder = Path.GetFullPath(folder);
+			if (!Directory.Exists(fullFolder)) return string.Empty;
 
-			var names = new List<string>();
-			foreach (int pid in FindLockingProcesses(fullFolder))
-			{
-				string name = ProcessName(pid);
-				if (name.Length > 0 && !names.Contains(name)) names.Add(name);
-			}
-
-			return string.Join(", ", names);
+			return string.Join(", ", FindLockingProcesses(fullFolder).Select(ProcessName));
 		}
 
 		/// <summary>
@@ -45,8 +37,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 		{
 			try
 			{
-				string fullFolder = FullFolderPath(folder);
-				if (fullFolder == null) return "Invalid folder: '" + folder + "'.";
+				string fullFolder = Path.GetFullPath(folder);
 				if (!Directory.Exists(fullFolder)) return string.Empty;
 
 				foreach (int pid in FindLockingProcesses(fullFolder))
@@ -78,32 +69,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 
 		#region Common
 
-		private static bool IsUnix
-		{
-			get { return Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX; }
-		}
-
-		/// <summary>
-		/// Absolute folder path without a trailing separator; backslashes become '/' on Unix, so
-		/// @".\BinFiles" works there too. Null for an empty path or a file system root.
-		/// </summary>
-		private static string FullFolderPath(string folder)
-		{
-			if (string.IsNullOrWhiteSpace(folder)) return null;
-			if (IsUnix) folder = folder.Replace('\\', '/');
-
-			string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-			if (full.Length == 0 || Path.GetPathRoot(full + Path.DirectorySeparatorChar) == full + Path.DirectorySeparatorChar) return null;
-			return full;
-		}
-
-		private static bool IsInFolder(string path, string fullFolder)
-		{
-			StringComparison comparison = IsUnix ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-			return path.Equals(fullFolder, comparison)
-			       || path.StartsWith(fullFolder + Path.DirectorySeparatorChar, comparison);
-		}
-
 		private static List<int> FindLockingProcesses(string fullFolder)
 		{
 			int self;
@@ -112,8 +77,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 				self = current.Id;
 			}
 
-			List<int> pids = IsUnix ? FindLockingProcessesUnix(fullFolder) : FindLockingProcessesWindows(fullFolder);
-			return pids.Where(pid => pid != self).Distinct().ToList();
+			return FindLockingProcessesWindows(fullFolder).Where(pid => pid != self).Distinct().ToList();
 		}
 
 		private static string ProcessName(int pid)
@@ -122,80 +86,13 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 			{
 				using (Process process = Process.GetProcessById(pid))
 				{
-					// Mono on Linux may give the program's full path.
-					return Path.GetFileName(process.ProcessName);
+					return process.ProcessName;
 				}
 			}
 			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
 			{
 				return string.Empty;
 			}
-		}
-
-		#endregion
-
-		#region Linux
-
-		[DllImport("libc", SetLastError = true)]
-		private static extern int readlink(string path, byte[] buffer, int size);
-
-		private static List<int> FindLockingProcessesUnix(string fullFolder)
-		{
-			var pids = new List<int>();
-			if (!Directory.Exists("/proc")) return pids;
-
-			foreach (string processDirectory in Directory.GetDirectories("/proc"))
-			{
-				int pid;
-				if (!int.TryParse(Path.GetFileName(processDirectory), out pid)) continue;
-
-				try
-				{
-					if (HoldsOpenFile(processDirectory, fullFolder) || MapsFile(processDirectory, fullFolder))
-					{
-						pids.Add(pid);
-					}
-				}
-				catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-				{
-					// Ended meanwhile, or not readable by this user.
-				}
-			}
-
-			return pids;
-		}
-
-		private static bool HoldsOpenFile(string processDirectory, string fullFolder)
-		{
-			foreach (string fd in Directory.GetFileSystemEntries(Path.Combine(processDirectory, "fd")))
-			{
-				string target = ReadLink(fd);
-				if (target != null && IsInFolder(target, fullFolder)) return true;
-			}
-
-			return false;
-		}
-
-		/// <summary>
-		/// Files mapped into memory (a running program or library) stay in use without an open
-		/// descriptor.
-		/// </summary>
-		private static bool MapsFile(string processDirectory, string fullFolder)
-		{
-			foreach (string line in File.ReadAllLines(Path.Combine(processDirectory, "maps")))
-			{
-				int slash = line.IndexOf('/');
-				if (slash >= 0 && IsInFolder(line.Substring(slash).Replace(" (deleted)", string.Empty), fullFolder)) return true;
-			}
-
-			return false;
-		}
-
-		private static string ReadLink(string path)
-		{
-			var buffer = new byte[4096];
-			int length = readlink(path, buffer, buffer.Length);
-			return length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : null;
 		}
 
 		#endregion

@@ -24,11 +24,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
         private Button btnOk;
         private System.Windows.Forms.Timer tmrSuicide;
 
-        /// <summary>
-        /// The time set by Suicide, 0 when the form stays open until closed.
-        /// </summary>
-        private int _suicideMilliseconds;
-
         #endregion
 
         #region Init
@@ -56,47 +51,15 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
         #region Suicide
 
         /// <summary>
-        /// Closes the form by itself after the given time. Called before ShowDialog, the time is
-        /// counted from when the form appears.
+        /// Closes the form by itself after the given time.
         /// </summary>
         public void Suicide(int milliseconds)
         {
-            if (milliseconds <= 0)
-            {
-                throw new ArgumentOutOfRangeException("milliseconds", milliseconds, "The time must be positive.");
-            }
-
-            _suicideMilliseconds = milliseconds;
-            tmrSuicide.Stop();
             tmrSuicide.Interval = milliseconds;
-
-            if (this.Visible)
-            {
-                tmrSuicide.Start();
-            }
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            base.OnShown(e);
-
-            if (_suicideMilliseconds > 0 && !tmrSuicide.Enabled)
-            {
-                tmrSuicide.Start();
-            }
+            tmrSuicide.Start();
         }
 
         private void tmrSuicide_Tick(object sender, EventArgs e)
-        {
-            tmrSuicide.Stop();
-            this.Close();
-        }
-
-        #endregion
-
-        #region UI Events
-
-        private void btnOk_Click(object sender, EventArgs e)
         {
             tmrSuicide.Stop();
             this.Close();
@@ -169,7 +132,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             this.btnOk.TabIndex = 3;
             this.btnOk.Text = "OK";
             this.btnOk.UseVisualStyleBackColor = true;
-            this.btnOk.Click += new System.EventHandler(this.btnOk_Click);
             // 
             // tmrSuicide
             // 

@@ -412,7 +412,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                             success = (reply.Status == IPStatus.Success);
                         }
                     }
-                    catch (Exception e) when (e is PingException || e is SocketException) // Mono throws SocketException for a name that does not resolve
+                    catch (Exception e) when (e is PingException || e is SocketException)
                     {
                         success = false;
                     }
@@ -801,7 +801,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             Utils.UnzipFile.Unzip(Path.GetFileName(result), Path.GetDirectoryName(result), tempFolderPath);
 
 
-            //copy the unzipped files into the data folder first: the synchronization reads them there, not in the temporary folder deleted below
             string sourceFolderPath = tempFolderPath;
 
             string destinationFolderPath = SettingsDataService.Instance.DataFolder;

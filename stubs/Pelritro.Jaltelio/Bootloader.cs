@@ -71,8 +71,6 @@ namespace Pelritro.Jaltelio.Protocols
         /// <summary>Page program of the 256 bytes of <paramref name="page256"/> at the page of <paramref name="address"/>: 41h, middle, high, data.</summary>
         public static byte[] PageProgramMessage(int address, byte[] page256)
         {
-            if (page256 == null || page256.Length != PAGE_SIZE)
-                throw new ArgumentException("A page holds exactly 256 bytes.", nameof(page256));
             byte[] mh = ConvertSRecordAddressToMiddleHighAddress(address);
             var message = new byte[3 + PAGE_SIZE];
             message[0] = PAGE_PROGRAM;

@@ -104,7 +104,6 @@ namespace Pelritro.Jaltelio.Communication
             switch (stopBits.Trim())
             {
                 case "1": return StopBits.One;
-                case "1.5": return StopBits.OnePointFive;
                 case "2": return StopBits.Two;
                 default: throw new FormatException("Unknown stop bits: " + stopBits);
             }

@@ -2,9 +2,7 @@
 # Stand-in for the configuration server's publishing step: builds what the server (or the offline
 # zip) hands to the program from database.json (plain database, ChkSum left 0) and files/ (conf files).
 #
-# Usage: python3 stubs/configdb/build.py [OUT] [--json]
-#   OUT     output folder, default stubs/configdb/out
-#   --json  also write the plain smart_pump_configuration_file.json (for checking)
+# Usage: python3 stubs/configdb/build.py [OUT]     (OUT default stubs/configdb/out)
 # Writes into OUT:
 #   smart_pump_configuration_file.bin  the database JSON with each ChkSum set to the CRC-32 (zlib) of
 #                                      its conf file, encrypted AES-256-CBC (PKCS7) with the stub key;
@@ -34,8 +32,7 @@ def encrypt(plain):
 
 
 def main():
-    args = [a for a in sys.argv[1:] if a != '--json']
-    out = os.path.abspath(args[0] if args else os.path.join(HERE, 'out'))
+    out = os.path.abspath(sys.argv[1] if len(sys.argv) > 1 else os.path.join(HERE, 'out'))
     os.makedirs(out, exist_ok=True)
 
     with open(os.path.join(HERE, 'database.json'), encoding='utf-8') as f:
@@ -50,9 +47,6 @@ def main():
             shutil.copyfile(os.path.join(HERE, 'files', name), os.path.join(out, name))
 
     plain = json.dumps(database, indent=2).encode('utf-8')
-    if '--json' in sys.argv[1:]:
-        with open(os.path.join(out, NAME + '.json'), 'wb') as f:
-            f.write(plain)
     with open(os.path.join(out, NAME + '.bin'), 'wb') as f:
         f.write(encrypt(plain))
 

@@ -3,11 +3,10 @@
 # answering the Modbus messages (switch to bootloader, hardware-code read) and then the R8C/M16C
 # standard serial I/O bootloader commands, with a 1 MiB flash kept in memory and in a file.
 #
-# Usage: python3 stubs/drive/drive.py [--link /dev/ttyS8] [--slave 1] [--hw-code 0]
-#                                     [--memory FILE] [--log]
+# Usage: python3 stubs/drive/drive.py [--link /dev/ttyS8] [--hw-code 0] [--memory FILE]
 #   --memory FILE  1 MiB raw image (byte at offset N = flash address N), created full of FFh at
 #                  start and rewritten in the changed range after each erase and page program.
-#   --log          one line per command on stderr.
+# The drive answers as Modbus slave 1.
 # Mono needs libptyshim.so (shim.c) preloaded to open the pty as a serial port:
 #   LD_PRELOAD=stubs/drive/libptyshim.so mono Program.exe
 # Stop with SIGTERM or SIGINT: the link is removed.
@@ -27,6 +26,7 @@ BLOCK_SIZE = 0x1000
 PAGE_SIZE = 256
 ID_ADDRESS = 0x0FFFDF
 ID_LENGTH = 7
+SLAVE = 1
 
 SWITCH_TO_BOOTLOADER_REGISTER = 0x1F00
 SWITCH_TO_BOOTLOADER_VALUE = 0xB007
@@ -52,9 +52,7 @@ def with_crc(data):
 
 class Drive:
     def __init__(self, args):
-        self.slave = args.slave
         self.hw_code = args.hw_code & 0xFFFF
-        self.log_on = args.log
         self.memory = bytearray(b'\xff' * MEMORY_SIZE)
         self.memory_file = None
         if args.memory:
@@ -65,10 +63,6 @@ class Drive:
         self.srd = SRD_READY
         self.id_state = ID_NOT_VERIFIED
         self.buffer = bytearray()
-
-    def log(self, text):
-        if self.log_on:
-            print('drive: ' + text, file=sys.stderr, flush=True)
 
     def save(self, start, length):
         if self.memory_file:
@@ -97,19 +91,15 @@ class Drive:
         del self.buffer[:8]
         register = frame[2] << 8 | frame[3]
         value = frame[4] << 8 | frame[5]
-        if frame[0] != self.slave:
-            self.log('modbus frame for slave %d ignored' % frame[0])
+        if frame[0] != SLAVE:
             return b''
         if frame[1] == 0x06 and register == SWITCH_TO_BOOTLOADER_REGISTER and value == SWITCH_TO_BOOTLOADER_VALUE:
-            self.log('modbus switch to bootloader')
             self.bootloader = True
             self.srd = SRD_READY
             self.id_state = ID_NOT_VERIFIED
             return frame
         if frame[1] == 0x03 and register == HW_VERIFICATION_REGISTER and value == 1:
-            self.log('modbus hw verification read: code %d' % self.hw_code)
-            return with_crc([self.slave, 0x03, 0x02, self.hw_code >> 8, self.hw_code & 0xFF])
-        self.log('modbus function %02X register %04X ignored' % (frame[1], register))
+            return with_crc([SLAVE, 0x03, 0x02, self.hw_code >> 8, self.hw_code & 0xFF])
         return b''
 
     # Bootloader mode; returns None when a command is still incomplete (or nothing is left).
@@ -119,35 +109,29 @@ class Drive:
         command = self.buffer[0]
         length = {0xFB: 1, 0xF5: 12, 0x70: 1, 0x50: 1, 0x20: 4, 0x41: 3 + PAGE_SIZE, 0xFC: 5}.get(command)
         if length is None:
-            self.log('boot unknown byte %02X dropped' % command)
             del self.buffer[0]
             return b''
         if len(self.buffer) < length:
             return None
         cmd = bytes(self.buffer[:length])
         if command == 0xFC and cmd[1:] != b'EXIT':
-            self.log('boot FC not followed by EXIT: dropped')
             del self.buffer[0]
             return b''
         del self.buffer[:length]
         if command == 0xFB:
-            self.log('boot version information')
             return b'VER.1.00'
         if command == 0xF5:
             return self.id_check(cmd)
         if command == 0x70:
             srd1 = self.id_state << 2
-            self.log('boot read status: SRD %02X SRD1 %02X' % (self.srd, srd1))
             return bytes([self.srd, srd1])
         if command == 0x50:
-            self.log('boot clear status')
             self.srd &= ~(SRD_ERASE_ERROR | SRD_PROGRAM_ERROR)
             return b''
         if command == 0x20:
             return self.erase(cmd)
         if command == 0x41:
             return self.program(cmd)
-        self.log('boot exit')
         self.bootloader = False
         return b'\x06'
 
@@ -163,7 +147,6 @@ class Drive:
             self.id_state = ID_VERIFIED
         else:
             self.id_state = ID_MISMATCH
-        self.log('boot id check %s: %s' % (ident.hex(), ['NOT_VERIFIED', 'MISMATCH', 'BLANK', 'VERIFIED'][self.id_state]))
         return b''
 
     def unlocked(self):
@@ -173,11 +156,9 @@ class Drive:
         block = (cmd[2] << 16 | cmd[1] << 8) & ~(BLOCK_SIZE - 1)
         if cmd[3] != 0xD0 or not self.unlocked() or block >= MEMORY_SIZE:
             self.srd |= SRD_ERASE_ERROR
-            self.log('boot block erase 0x%06X: error' % block)
             return b''
         self.memory[block:block + BLOCK_SIZE] = b'\xff' * BLOCK_SIZE
         self.save(block, BLOCK_SIZE)
-        self.log('boot block erase 0x%06X: ok' % block)
         return b''
 
     def program(self, cmd):
@@ -185,16 +166,13 @@ class Drive:
         data = cmd[3:]
         if not self.unlocked() or page >= MEMORY_SIZE:
             self.srd |= SRD_PROGRAM_ERROR
-            self.log('boot page program 0x%06X: error (locked or out of range)' % page)
             return b''
         old = self.memory[page:page + PAGE_SIZE]
         if any(m & d != d for m, d in zip(old, data)):
             self.srd |= SRD_PROGRAM_ERROR
-            self.log('boot page program 0x%06X: error (not erased)' % page)
             return b''
         self.memory[page:page + PAGE_SIZE] = data
         self.save(page, PAGE_SIZE)
-        self.log('boot page program 0x%06X: ok' % page)
         return b''
 
 
@@ -247,10 +225,8 @@ def make_link(link, target):
 def main():
     parser = argparse.ArgumentParser(description='Pump drive stand-in on a pty.')
     parser.add_argument('--link', default='/dev/ttyS8')
-    parser.add_argument('--slave', type=int, default=1)
     parser.add_argument('--hw-code', type=lambda s: int(s, 0), default=0)
     parser.add_argument('--memory')
-    parser.add_argument('--log', action='store_true')
     args = parser.parse_args()
 
     def stop(signum, frame):
@@ -266,8 +242,6 @@ def main():
     try:
         make_link(args.link, slave_path)
         watch = OpenWatch(slave_path)
-        drive.log('%s -> %s, slave %d, hw code %d%s' % (args.link, slave_path, args.slave, drive.hw_code,
-                                                        '' if watch.fd >= 0 else ' (no open watch)'))
         fds = [master] + ([watch.fd] if watch.fd >= 0 else [])
         while True:
             ready, _, _ = select.select(fds, [], [])

@@ -12,12 +12,9 @@ namespace Srec2Bin
 {
     internal static class Program
     {
-        /// <summary>Largest image written (guards against absurd addresses).</summary>
-        private const long MAX_IMAGE_SIZE = 16L * 1024 * 1024;
-
         private static int Main(string[] args)
         {
-            if (args.Length != 4 || args[0] != "-o" || !TryParseOffset(args[1], out long offset))
+            if (args.Length != 4 || args[0] != "-o" || !long.TryParse(args[1], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out long offset))
             {
                 Console.Error.WriteLine("usage: srec2bin -o <hex offset> <in.mot> <out.bin>");
                 return 2;
@@ -43,12 +40,10 @@ namespace Srec2Bin
                         if (position < 0)
                             throw new InvalidDataException(string.Format("record {0}: address 0x{1:X} is below the offset 0x{2:X}", lineNumber, srs.address, offset));
                         long end = position + srs.dataLen;
-                        if (end > MAX_IMAGE_SIZE)
-                            throw new InvalidDataException(string.Format("record {0}: address 0x{1:X} gives an image larger than {2} bytes", lineNumber, srs.address, MAX_IMAGE_SIZE));
 
                         if (end > image.Length)
                         {
-                            long capacity = Math.Min(MAX_IMAGE_SIZE, Math.Max(end, 2L * image.Length));
+                            long capacity = Math.Max(end, 2L * image.Length);
                             int oldLength = image.Length;
                             Array.Resize(ref image, (int)capacity);
                             for (int i = oldLength; i < image.Length; i++)
@@ -70,13 +65,6 @@ namespace Srec2Bin
                 Console.Error.WriteLine("srec2bin: " + args[2] + ": " + ex.Message);
                 return 1;
             }
-        }
-
-        private static bool TryParseOffset(string text, out long offset)
-        {
-            if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                text = text.Substring(2);
-            return long.TryParse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out offset) && offset >= 0 && offset <= 0xFFFFFFFFL;
         }
     }
 }

@@ -12,7 +12,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.Commands
 
 		public DelegateCommand(Action execute)
 		{
-			if (execute == null) throw new ArgumentNullException(nameof(execute));
 			_execute = execute;
 		}
 

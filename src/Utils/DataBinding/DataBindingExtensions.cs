@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Forms;
 
 namespace Pelritro.Jaltelio.Commissining.App.Utils.DataBinding
@@ -13,9 +12,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.DataBinding
 		/// </summary>
 		public static void UseDataBinding(this Form form, IBindingAccessor accessor)
 		{
-			if (form == null) throw new ArgumentNullException(nameof(form));
-			if (accessor == null) throw new ArgumentNullException(nameof(accessor));
-
 			accessor.InitializeDatabindind();
 		}
 	}

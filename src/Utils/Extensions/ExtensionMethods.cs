@@ -28,7 +28,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.Extensions
 		/// </summary>
 		public static byte[] HexStringToByteArray(this string hex)
 		{
-			if (hex == null) throw new ArgumentNullException(nameof(hex));
 			if (hex.Length % 2 != 0) throw new FormatException("The hex string has an odd number of digits.");
 
 			var bytes = new byte[hex.Length / 2];
@@ -46,10 +45,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.Extensions
 		/// </summary>
 		public static byte IntelHexChecksum(this byte[] data, int offset, int count)
 		{
-			if (data == null) throw new ArgumentNullException(nameof(data));
-			if (offset < 0 || offset > data.Length) throw new ArgumentOutOfRangeException(nameof(offset));
-			if (count < 0 || count > data.Length - offset) throw new ArgumentOutOfRangeException(nameof(count));
-
 			int sum = 0;
 			for (int i = offset; i < offset + count; i++)
 			{
