@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Pelritro.Jaltelio.Commissining.App.Model;
 using Pelritro.Jaltelio.Commissining.App.Service;
@@ -170,21 +172,33 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
         }
 
         [Fact]
-        public void SynchronizeOffline_WithTheZip_ListsItsNewPump_AndCopiesTheConfFiles()
+        public void SynchronizeOffline_WithTheZip_ListsItsNewPump_AndCopiesTheConfFiles_AndADamagedZipIsNoSuccess()
         {
             string confFile = Path.Combine(SettingsDataService.Instance.DataFolder, "X201_exm_main.hex");
             File.Delete(confFile);
             string offline = Path.Combine(_app.WorkDir, "offline");
             _app.BuildServer(offline, "E4000999");
+            string zip = Path.Combine(offline, "smart_pump_configuration_file.zip");
+            // A conf file that differs from its CRC in the database: offline it is only reported.
+            ReplaceInZip(zip, "X201_exm_main.hex", File.ReadAllBytes(Path.Combine(offline, "X201_exm_main.hex")).Concat(new byte[] { 0x0A }).ToArray());
             int boxes = _app.Boxes.Count;
+            int mark = _app.Log.Length;
             try
             {
-                _app.FileToChoose = Path.Combine(offline, "smart_pump_configuration_file.zip");
-                _app.Post(() => Menu("synchronizeWithOfflineRepositoryToolStripMenuItem").PerformClick());
+                SynchronizeOffline(zip);
                 _app.WaitForBox(TestApp.T("msg40"), boxes, 30000);
                 WaitForPump("E4000999");
 
                 Assert.True(File.Exists(confFile), "conf file copied into the data folder");
+                Assert.Contains(string.Format(TestApp.T("msg36"), "X201_exm_main.hex"), _app.Log.Substring(mark));
+
+                ReplaceInZip(zip, "smart_pump_configuration_file.bin", new byte[64]);
+                boxes = _app.Boxes.Count;
+                mark = _app.Log.Length;
+                SynchronizeOffline(zip);
+                _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T("msg38")), 30000, "msg38");
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(_app.Boxes.Skip(boxes), x => x.Contains(TestApp.T("msg40")));
             }
             finally
             {
@@ -294,6 +308,12 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
 
             // The stopped upload left the drive in its bootloader: Force update goes on without the Modbus echo.
             SettingsService.Instance.ForceUpdate = true;
+            // A folder in the way of the working copy fails the first copy, as a file that another program
+            // holds open does (Mono copies into a folder of the file's name, so it holds one more): the
+            // folder is cleared and the copy made again.
+            string binFile = Path.Combine(_app.WorkDir, "BinFiles", "X201_exm_main.hex");
+            File.Delete(binFile);
+            Directory.CreateDirectory(Path.Combine(binFile, "X201_exm_main.hex"));
             try
             {
                 int boxes = _app.Boxes.Count;
@@ -358,6 +378,22 @@ namespace Pelritro.Jaltelio.Commissining.App.Tests
             int mark = _app.Log.Length;
             _app.Ui(() => Menu("synchronizeWithJaltelioRepositoryToolStripMenuItem").PerformClick());
             _app.WaitFor(() => _app.Log.Substring(mark).Contains(TestApp.T(resultKey)), 30000, resultKey);
+        }
+
+        /// <summary>Tools > Synchronize with offline repository, choosing that zip.</summary>
+        private void SynchronizeOffline(string zip)
+        {
+            _app.FileToChoose = zip;
+            _app.Post(() => Menu("synchronizeWithOfflineRepositoryToolStripMenuItem").PerformClick());
+        }
+
+        private static void ReplaceInZip(string zip, string name, byte[] content)
+        {
+            using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+            {
+                archive.GetEntry(name).Delete();
+                using (Stream stream = archive.CreateEntry(name).Open()) stream.Write(content, 0, content.Length);
+            }
         }
 
         private void WaitForPump(string item)

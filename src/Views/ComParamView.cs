@@ -85,6 +85,10 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                tooltip.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -195,6 +195,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
         {
             AboutView view = new AboutView();
             view.ShowDialog();
+            view.Dispose();
         }
 
         private void synchronizeWithJaltelioRepositoryToolStripMenuItem_Click(object sender, EventArgs e)
@@ -795,6 +796,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 AboutView.StartPosition = FormStartPosition.CenterScreen;
                 AboutView.Suicide(3000);
                 AboutView.ShowDialog();
+                AboutView.Dispose();
 
                 _view.cboPumpCodes.AutoCompleteMode = AutoCompleteMode.Suggest;
                 _view.cboPumpCodes.AutoCompleteSource = AutoCompleteSource.ListItems;

@@ -353,11 +353,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             }
         }
 
-        private bool SynchronizeConfigurationDatabase(bool isOfflineMode, bool doPing, string offlineInputFile)
+        private Task<bool> SynchronizeConfigurationDatabase(bool isOfflineMode, bool doPing, string offlineInputFile)
         {
             bool syncFromRemoteDatabase = true;
 
-            bool success = true;
+            bool success = !isOfflineMode;
 
 
             bool FuncResult = true;
@@ -470,7 +470,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             }
 
 
-            Task.Run(async () =>
+            var ret = Task.Run(async () =>
             {
                 WebClient client = new WebClient();
 
@@ -526,7 +526,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                             //decript file
                             var retCheck = RijndaelAlgorithm.DecryptFile(path_file_Download, path_file_Temp);
                             if (!retCheck.Item1)
-                                return;
+                                throw new InvalidDataException(retCheck.Item2);
 
                             //decrypted file has been created successfully. Use it
                             registryContent = retCheck.Item2;
@@ -545,7 +545,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 RaiseOnSynchronizedDatabase(false, msgE);
                             });
 
-                            return;
+                            client.Dispose();
+                            return false;
                         }
 
                     }
@@ -573,7 +574,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 RaiseOnSynchronizedDatabase(false, msgE);
                             });
 
-                            return;
+                            client.Dispose();
+                            return false;
                         }
 
                     }
@@ -592,7 +594,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                string.Format(Locale.Translations["msg35"], dupleList.Count()
                            )); //The master db contains {0} duplicated items (plase check System.Out for further details).
                         });
-                        return;
+                        client.Dispose();
+                        return false;
                     }
 
                     SettingsDataService.Instance.DistinctObjectsByPumpCode(registry);
@@ -707,6 +710,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     });
 
                     client.Dispose();
+                    return true;
                 }
                 catch (Exception EError)
                 {
@@ -723,10 +727,10 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     });
 
                     client.Dispose();
+                    return false;
                 }
             });
 
-            var ret = true;
             return ret;
         }
 
@@ -742,7 +746,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) && full.Length > root.Length;
         }
 
-        private void SynchronizeFirmwareDatabaseOffline()
+        private async void SynchronizeFirmwareDatabaseOffline()
         {
 
             //01 - select smart_pump_configuration_file.Zip
@@ -829,13 +833,15 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred: " + ex.Message);
+                AppendLogEntry("An error occurred: " + ex.Message);
+                return;
             }
 
             //check for binary file
             var path_file_ZipDecompresed = Path.Combine(SettingsDataService.Instance.DataFolder, "smart_pump_configuration_file.bin");
 
             //procedi con la sincronizzazione
-            SynchronizeConfigurationDatabase(true, false, path_file_ZipDecompresed);
+            bool synchronized = await SynchronizeConfigurationDatabase(true, false, path_file_ZipDecompresed);
                 
             //Delete folder
             if (Directory.Exists(tempFolderPath))
@@ -857,7 +863,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
             }
 
-            MessageBox.Show(Locale.Translations["msg40"], Locale.Translations["appTitle"], MessageBoxButtons.OK, MessageBoxIcon.Information); //"Il database e' stato aggiornato con successo."
+            if (synchronized)
+                MessageBox.Show(Locale.Translations["msg40"], Locale.Translations["appTitle"], MessageBoxButtons.OK, MessageBoxIcon.Information); //"Il database e' stato aggiornato con successo."
         }
 
 
@@ -1662,7 +1669,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             DataGroupEnabled = false;
 
             ProgramUploadProgress = 0;
-            IsBusy = false;
+            IsBusy = true;
 
             //if user selected an ESM pump, then disable the Begin button in order to avoid any operations
             BtnStartEnabled = CnfDb.First().DataType.ToUpper() != "ESM";
@@ -1707,6 +1714,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     DataGroupEnabled = false;
                     ProgramUploadProgress = 0;
                     BtnStartEnabled = true;
+                    IsBusy = false;
                     BtnStartCaption = Locale.Translations["btnStartFirmwareUpload"];
                     BtnStartBackColor = ColorTranslator.FromHtml(BTN_START_COLOR);
                 }
@@ -1877,6 +1885,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 break;
                             }
                         }
+
+                        readerMot.Close();
 
                         ProgramUploadProgress = deltaProgress + 2;
                         AppendLogEntry(verbose, "Esecuzione srec2bin in corso...");
@@ -2253,6 +2263,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                   );
 
                     result = UnlockFile.UnlockAndDeleteFile(@".\BinFiles");
+                    continue;
                 }
 
                 if (ret.Item1 != Device_eXM.eDevice_eXM_ReturnCode.eDevice_eXM_ReturnCode_BIN_FILES_CANT_REPLACE && string.IsNullOrEmpty(result))
@@ -2365,7 +2376,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             string fileLog = Path.Combine(path, sfilename + ".log");
 
             int rowlen = File.ReadLines(file).Count();
-            AppendLogEntry(string.Format("Elaborazione file '{0}', {1} righe", FileNameMot, rowlen));
+            AppendLogEntry(string.Format("Elaborazione file '{0}', {1} righe", sfilename, rowlen));
 
             StreamReader readerMot = new StreamReader(file);
             StreamWriter writerLog = new StreamWriter(fileLog);
