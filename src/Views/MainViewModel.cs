@@ -545,7 +545,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 RaiseOnSynchronizedDatabase(false, msgE);
                             });
 
-                            client.Dispose();
                             return false;
                         }
 
@@ -574,7 +573,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 RaiseOnSynchronizedDatabase(false, msgE);
                             });
 
-                            client.Dispose();
                             return false;
                         }
 
@@ -594,7 +592,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                string.Format(Locale.Translations["msg35"], dupleList.Count()
                            )); //The master db contains {0} duplicated items (plase check System.Out for further details).
                         });
-                        client.Dispose();
                         return false;
                     }
 
@@ -709,7 +706,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         RaiseOnSynchronizedDatabase(true, msg);
                     });
 
-                    client.Dispose();
                     return true;
                 }
                 catch (Exception EError)
@@ -726,8 +722,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         RaiseOnSynchronizedDatabase(false, msg);
                     });
 
-                    client.Dispose();
                     return false;
+                }
+                finally
+                {
+                    client.Dispose();
                 }
             });
 
