@@ -41,9 +41,9 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 		{
 			var hexFile = new HexFile(bufferSize);
 
-			var baseAddress = (ulong) 0x00;
-			var startAddress = (ulong) bufferSize; // max address, lowered by every data record found below it
-			var endAddress = (ulong) 0x00;
+			ulong baseAddress = 0x00;
+			ulong startAddress = bufferSize; // max address, lowered by every data record found below it
+			ulong endAddress = 0x00;
 
 			string[] records;
 
@@ -75,7 +75,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 					case HexRecordType.DataRecord:
 						// Example: base 0x10000, address 0x0020 and 16 bytes end at 0x10030, which
 						// must not exceed bufferSize.
-						if ((ulong) ((long) (baseAddress + hexRecord.Address) + hexRecord.Data.Length) > bufferSize)
+						if (baseAddress + hexRecord.Address + (ulong) hexRecord.Data.Length > bufferSize)
 							throw new InvalidDataException("HEX file defines data outside buffer limits! Make sure file does not contain data outside device memory limits.");
 						for (ulong i = 0; i < (ulong) hexRecord.Data.Length; i++)
 						{
@@ -83,7 +83,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 						}
 						if (baseAddress + hexRecord.Address < startAddress)
 							startAddress = baseAddress + hexRecord.Address;
-						if ((ulong) ((long) (baseAddress + hexRecord.Address) + hexRecord.Data.Length - 1) > endAddress)
+						if (baseAddress + hexRecord.Address + (ulong) hexRecord.Data.Length - 1 > endAddress)
 							endAddress = baseAddress + hexRecord.Address + (ulong) hexRecord.Data.Length - 1;
 						break;
 					case HexRecordType.ExtendedSegmentAddressRecord:

@@ -831,7 +831,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 ComboBox comboBox = (ComboBox)sender;
                 if (e.KeyCode == Keys.Enter)
                 {
-                    string searchCriteria = comboBox.Text.ToString();
+                    string searchCriteria = comboBox.Text;
                     SearchResult = _view.ViewModel.UpdatePumpListOnArgs(searchCriteria);
 
                     if(SearchResult==cmbSearchResult.PartialMatch)

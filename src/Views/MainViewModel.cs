@@ -156,16 +156,16 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             int SchermoLunghezza = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
             int SchermoLarghezza = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
 
-            double rapapporto = (double)SchermoLarghezza / (double)SchermoLunghezza;
+            double rapapporto = (double)SchermoLarghezza / SchermoLunghezza;
 
-            int defaultHeight = (int)((double)SchermoLunghezza / 1.25);
+            int defaultHeight = (int)(SchermoLunghezza / 1.25);
 
-            int defaultWidth = (int)((double)defaultHeight * rapapporto);
+            int defaultWidth = (int)(defaultHeight * rapapporto);
 
             _form.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             _form.Height = defaultHeight;
             _form.Width = defaultWidth;
-            _form.Location = new System.Drawing.Point((SchermoLarghezza - ((System.Windows.Forms.Control) _form).Width) / 2, (SchermoLunghezza - ((System.Windows.Forms.Control) _form).Height) / 2);
+            _form.Location = new System.Drawing.Point((SchermoLarghezza - _form.Width) / 2, (SchermoLunghezza - _form.Height) / 2);
 
 
         }
@@ -176,8 +176,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             //---------------------------------------------
             //Mdi Form posizione
             //---------------------------------------------
-            SettingsService.Instance.Height = ((System.Windows.Forms.Control) _form).Height.ToString();
-            SettingsService.Instance.Width = ((System.Windows.Forms.Control) _form).Width.ToString();
+            SettingsService.Instance.Height = _form.Height.ToString();
+            SettingsService.Instance.Width = _form.Width.ToString();
             SettingsService.Instance.PosX = _form.Location.X.ToString();
             SettingsService.Instance.PosY = _form.Location.Y.ToString();
 
@@ -1807,7 +1807,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     }
 
                     //If the memory is not BLANK then Resend IdCheck message with 7 0xFFs (not really required)
-                    if (Bootloader.IdCheckRegStatus((byte)serialData[1]) != eBootloaderIdCheckStatus.BLANK)
+                    if (Bootloader.IdCheckRegStatus(serialData[1]) != eBootloaderIdCheckStatus.BLANK)
                     {
                         messageB = Bootloader.IdCheckMessageWithFF();
                         serialCOmm.Write(messageB);
@@ -1949,7 +1949,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                     throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                                 }
 
-                                if (Bootloader.EraseStatusRegStatus((byte)serialData[0]) == eBootloaderEraseStatus.ERROR)
+                                if (Bootloader.EraseStatusRegStatus(serialData[0]) == eBootloaderEraseStatus.ERROR)
                                 {
                                     throw new InvalidOperationException(Locale.Translations["mvBootloaderBlockEraseError"]);  //Errore durante la cancellazione del blocco
                                 }
@@ -1974,7 +1974,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         for (int i = 0; i < binBuffer.Length; i += size, countProgram++)
                         {
                             size = 256;
-                            int addr = (int)addr_min + i;
+                            int addr = addr_min + i;
 
                             SectionMap section = SectionsMap.Find(sectionMap => sectionMap.startAddr == addr);
                             if (section != null)
@@ -2007,7 +2007,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                             System.Buffer.BlockCopy(binBuffer, i, psBuffer, 0, len);
 
 
-                            int true_addr = (int)addr_min + i;
+                            int true_addr = addr_min + i;
 
                             byte[] math = Bootloader.ConvertSRecordAddressToMiddleHighAddress(true_addr);
 
@@ -2038,7 +2038,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                             }
 
-                            if (Bootloader.ProgramStatusRegStatus((byte)serialData[0]) == eBootloaderProgramStatus.ERROR)
+                            if (Bootloader.ProgramStatusRegStatus(serialData[0]) == eBootloaderProgramStatus.ERROR)
                             {
                                 throw new InvalidOperationException(Locale.Translations["mvBootloaderPageProgramError"]);  //Errore di programmazione della flash
                             }
