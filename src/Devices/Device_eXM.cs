@@ -79,7 +79,7 @@ namespace Pelritro.Jaltelio.Devices
         public event Action<string> MessageBoxErrorCallBack;
         public event Action<string> AppendLogEntryCallBack;
         public event Action<string, string> AppendLogEntryToReplaceCallBack;
-        public event Action<int> ProgramUploadProgressCallBlack;
+        public event Action<int> ProgramUploadProgressCallBack;
         public event Action<string> OnPropertyChangedCallBack;
 
         #endregion
@@ -567,7 +567,7 @@ namespace Pelritro.Jaltelio.Devices
             if (percent != lastPercent)
             {
                 lastPercent = percent;
-                ProgramUploadProgressCallBlack?.Invoke(percent);
+                ProgramUploadProgressCallBack?.Invoke(percent);
             }
         }
 

@@ -14,7 +14,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
     {
         #region Members
 
-        private int _defaultFormHight;
+        private int _defaultFormHeight;
         private Point _defaultBtnOkPosition;
         private Point _defaultBtnCancelPosition;
         private IContainer components;
@@ -416,7 +416,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 _view.lblStopBits.Text = Locale.Translations["scomLlbStopBits"];
             }
 
-            public void InitializeDatabindind()
+            public void InitializeDatabinding()
             {
                 _view.Load += _view_Load;
                 _view.btnAdvancedShow.Click += BtnAdvancedShow_Click;
@@ -463,7 +463,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             private void DefaultHeightAndPosition()
             {
                 // Saved only once, on Load, while the form still has its designer size.
-                _view._defaultFormHight = _view.Height;
+                _view._defaultFormHeight = _view.Height;
                 _view._defaultBtnOkPosition =
                     new Point(_view.btnOk.Location.X, _view.btnOk.Location.Y);
                 _view._defaultBtnCancelPosition =
@@ -495,7 +495,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
                 // Restores the height and button positions saved at load, so the expanded layout
                 // matches the designer layout.
-                _view.Height = _view._defaultFormHight;
+                _view.Height = _view._defaultFormHeight;
                 _view.btnOk.Location = _view._defaultBtnOkPosition;
                 _view.btnCancel.Location = _view._defaultBtnCancelPosition;
                 _view.btnAdvancedShow.Visible = false;

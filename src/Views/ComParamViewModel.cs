@@ -326,11 +326,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             {
                 foreach (string friendlyName in friendlyNames)
                 {
-                    var valueMemeber = ExtractComFromFriendlyName(friendlyName);
+                    var valueMember = ExtractComFromFriendlyName(friendlyName);
                     list.Add(new PortComInfo
                     {
                         DisplayMember = friendlyName,
-                        ValueMember = valueMemeber
+                        ValueMember = valueMember
                     });
                 }
             }

@@ -13,7 +13,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
         /// The size and button positions measured at load, applied again before the height is
         /// adjusted for scaling.
         /// </summary>
-        private int _defaultFormHight;
+        private int _defaultFormHeight;
         private Point _defaultBtnOkPosition;
         private Point _defaultBtnCancelPosition;
 
@@ -53,7 +53,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             #endregion
 
             #region Binding, event and property changed
-            public void InitializeDatabindind()
+            public void InitializeDatabinding()
             {
 
                 _view.Load += _view_Load;
@@ -71,7 +71,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
             private void DefaultHeightAndPosition()
             {
-                _view._defaultFormHight = _view.Height;
+                _view._defaultFormHeight = _view.Height;
                 _view._defaultBtnOkPosition = new
                     Point(_view.btnOk.Location.X, _view.btnOk.Location.Y);
                 _view._defaultBtnCancelPosition = new
@@ -90,7 +90,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 _view.PerformAutoScale();
 
 
-                _view.Height = _view._defaultFormHight; //form
+                _view.Height = _view._defaultFormHeight; //form
 
                 _view.btnOk.Location = _view._defaultBtnOkPosition; //Ok button
 

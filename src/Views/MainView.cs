@@ -738,7 +738,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             /// run only when binding has been initialised. Refresh pushes the current view-model
             /// values to all the bound controls.
             /// </summary>
-            public void InitializeDatabindind()
+            public void InitializeDatabinding()
             {
                 _view.Load += new EventHandler(_view_Load);                
                 _view.FormClosing += new FormClosingEventHandler(_view_FormClosing);

@@ -156,11 +156,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             int SchermoLunghezza = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
             int SchermoLarghezza = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
 
-            double rapapporto = (double)SchermoLarghezza / SchermoLunghezza;
+            double rapporto = (double)SchermoLarghezza / SchermoLunghezza;
 
             int defaultHeight = (int)(SchermoLunghezza / 1.25);
 
-            int defaultWidth = (int)(defaultHeight * rapapporto);
+            int defaultWidth = (int)(defaultHeight * rapporto);
 
             _form.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             _form.Height = defaultHeight;
@@ -1519,7 +1519,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         handler.MessageBoxErrorCallBack += MessageBoxErrorCallBack;
                         handler.AppendLogEntryCallBack += AppendLogEntryCallBack;
                         handler.AppendLogEntryToReplaceCallBack += AppendLogEntryToReplaceCallBack;
-                        handler.ProgramUploadProgressCallBlack += ProgramUploadProgressCallBlack;
+                        handler.ProgramUploadProgressCallBack += ProgramUploadProgressCallBack;
                         handler.OnPropertyChangedCallBack += OnPropertyChangedCallBack;
 
                         AppendLogEntry(await handler.SimulateCaptureByReadingFromFile(dialog.FileName));
@@ -1728,7 +1728,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             if (CnfDb.First().DataType.ToUpper().Equals("ESM"))
             {
                 //create serialcom object
-                SerialComm serialCOmm = new SerialComm();
+                SerialComm serialComm = new SerialComm();
                 int AppendLogEntryCount = 1;
                 try
                 {
@@ -1738,7 +1738,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     //first boot wait until drive is in boot-loader mode (waiting for rs485 packet)
                     //-------------------------
 
-                    if (!serialCOmm.Open(
+                    if (!serialComm.Open(
                         SettingsService.Instance.PortCom,
                         SettingsService.Instance.BaudRate,
                         SettingsService.Instance.DataBits,
@@ -1749,22 +1749,22 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     }
 
                     byte[] messageB = Modbus.SwitchToBootloaderMessage(Convert.ToByte(SettingsService.Instance.SlaveAddress));
-                    serialCOmm.Write(messageB);
+                    serialComm.Write(messageB);
 
                     Thread.Sleep(300);
 
-                    if ((serialCOmm.Read(serialData)) == 0)
+                    if ((serialComm.Read(serialData)) == 0)
                     {
                         throw new TimeoutException(Locale.Translations["mvModbusProtocolTimeout"]);
                     }
 
-                    serialCOmm.Close();
+                    serialComm.Close();
 
                     //-------------------------
 
                     ProgramUploadProgress = 5;
 
-                    if (!serialCOmm.Open(
+                    if (!serialComm.Open(
                         SettingsService.Instance.PortCom,
                         Bootloader.SERIAL_BAUD_RATE,
                         Bootloader.SERIAL_DATA_BITS,
@@ -1777,31 +1777,31 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     Thread.Sleep(500);
 
                     messageB = Bootloader.VersionInformationMessage();
-                    serialCOmm.Write(messageB);
+                    serialComm.Write(messageB);
 
                     //-
                     Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                    if ((serialCOmm.Read(serialData)) == 0)
+                    if ((serialComm.Read(serialData)) == 0)
                     {
                         throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                     }
                     AppendLogEntry(verbose, "Version information: " + Bootloader.VersionInformationToString(serialData));
 
                     messageB = Bootloader.IdCheckMessage();
-                    serialCOmm.Write(messageB);
+                    serialComm.Write(messageB);
 
                     Thread.Sleep(Device_eSM_Ex.ShortDelayMs);
 
-                    serialCOmm.Read(serialData);
+                    serialComm.Read(serialData);
 
                     //-
                     messageB = Bootloader.ReadStatusRegisterMessage();
-                    serialCOmm.Write(messageB);
+                    serialComm.Write(messageB);
 
                     Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                    if ((serialCOmm.Read(serialData)) == 0)
+                    if ((serialComm.Read(serialData)) == 0)
                     {
                         throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                     }
@@ -1810,18 +1810,18 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     if (Bootloader.IdCheckRegStatus(serialData[1]) != eBootloaderIdCheckStatus.BLANK)
                     {
                         messageB = Bootloader.IdCheckMessageWithFF();
-                        serialCOmm.Write(messageB);
+                        serialComm.Write(messageB);
 
                         Thread.Sleep(Device_eSM_Ex.ShortDelayMs);
 
-                        serialCOmm.Read(serialData);
+                        serialComm.Read(serialData);
 
                         messageB = Bootloader.ReadStatusRegisterMessage();
-                        serialCOmm.Write(messageB);
+                        serialComm.Write(messageB);
 
                         Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                        if ((serialCOmm.Read(serialData)) == 0)
+                        if ((serialComm.Read(serialData)) == 0)
                         {
                             throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                         }
@@ -1931,20 +1931,20 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                                 strout = string.Format("Erase block: address = 0x{0}; size = {1} kbyte", section.startAddr.ToString("X"), section.size / 1024);
 
                                 messageB = Bootloader.BlockEraseMessage(section.startAddr);
-                                serialCOmm.Write(messageB);
+                                serialComm.Write(messageB);
 
                                 Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                                serialCOmm.Read(serialData);
+                                serialComm.Read(serialData);
 
                                 Thread.Sleep(100);
 
                                 messageB = Bootloader.ReadStatusRegisterMessage();
-                                serialCOmm.Write(messageB);
+                                serialComm.Write(messageB);
 
                                 Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                                if ((serialCOmm.Read(serialData)) == 0)
+                                if ((serialComm.Read(serialData)) == 0)
                                 {
                                     throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                                 }
@@ -2017,23 +2017,23 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
                             //Clear Status register before a Page Program Flash command operation
                             messageB = Bootloader.ClearStatusRegisterMessage();
-                            serialCOmm.Write(messageB);
+                            serialComm.Write(messageB);
                             Thread.Sleep(Device_eSM_Ex.MediumDelayMs);
-                            serialCOmm.Read(serialData);
+                            serialComm.Read(serialData);
 
                             messageB = Bootloader.PageProgramMessage(true_addr, psBuffer);
-                            serialCOmm.Write(messageB);
+                            serialComm.Write(messageB);
                             Thread.Sleep(Device_eSM_Ex.MediumDelayMs);
-                            serialCOmm.Read(serialData);
+                            serialComm.Read(serialData);
 
 
                             //Read Status register to check if any error occured in the previous operation (for example an UNEXPECTED error)
                             messageB = Bootloader.ReadStatusRegisterMessage();
-                            serialCOmm.Write(messageB);
+                            serialComm.Write(messageB);
 
                             Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                            if ((serialCOmm.Read(serialData)) == 0)
+                            if ((serialComm.Read(serialData)) == 0)
                             {
                                 throw new TimeoutException(Locale.Translations["mvBootloaderProtocolTimeout"]);
                             }
@@ -2059,10 +2059,10 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
                     messageB = Bootloader.BootloaderExitMessage();
-                    serialCOmm.Write(messageB);
+                    serialComm.Write(messageB);
 
-                    serialCOmm.Read(serialData);
-                    serialCOmm.Close();
+                    serialComm.Read(serialData);
+                    serialComm.Close();
 
                     Thread.Sleep(1000);
 
@@ -2076,7 +2076,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     bool okContinue = false;
                     do
                     {
-                        if (!serialCOmm.Open(
+                        if (!serialComm.Open(
                             SettingsService.Instance.PortCom,
                             SettingsService.Instance.BaudRate,
                             SettingsService.Instance.DataBits,
@@ -2087,11 +2087,11 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         }
 
                         messageB = Modbus.CheckDriveHwVerificationMessage(Convert.ToByte(SettingsService.Instance.SlaveAddress));
-                        serialCOmm.Write(messageB);
+                        serialComm.Write(messageB);
 
                         Thread.Sleep(Device_eSM_Ex.LongDelayMs);
 
-                        if ((serialCOmm.Read(serialData)) == 0)
+                        if ((serialComm.Read(serialData)) == 0)
                         {
                             AppendLogEntry(Locale.Translations["mvModbusProtocolTimeout"]);
                                 
@@ -2141,7 +2141,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                             }
                         }
 
-                        serialCOmm.Close();
+                        serialComm.Close();
 
                         if (!okContinue)
                         {
@@ -2172,8 +2172,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                         MessageBoxButtons.OK, MessageBoxIcon.Warning
                     );
 
-                    if (serialCOmm.IsOpen) 
-                        serialCOmm.Close();
+                    if (serialComm.IsOpen) 
+                        serialComm.Close();
                 }
                 catch (System.Exception EError)
                 {
@@ -2184,7 +2184,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                 }
                 finally
                 {
-                    serialCOmm.Close();
+                    serialComm.Close();
 
                     MenuGroupEnabled = true;
                     ProgramGroupEnabled = true;
@@ -2233,7 +2233,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             Device_eXM_handler.MessageBoxErrorCallBack += MessageBoxErrorCallBack;
             Device_eXM_handler.AppendLogEntryCallBack += AppendLogEntryCallBack;
             Device_eXM_handler.AppendLogEntryToReplaceCallBack += AppendLogEntryToReplaceCallBack;
-            Device_eXM_handler.ProgramUploadProgressCallBlack += ProgramUploadProgressCallBlack;
+            Device_eXM_handler.ProgramUploadProgressCallBack += ProgramUploadProgressCallBack;
             Device_eXM_handler.OnPropertyChangedCallBack += OnPropertyChangedCallBack;
 
             FirmwareUploadStartEnabled = true;
@@ -2501,7 +2501,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             });
         }
 
-        private void ProgramUploadProgressCallBlack(int step)
+        private void ProgramUploadProgressCallBack(int step)
         {
             Post(delegate (object s)
             {

@@ -12,7 +12,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.DataBinding
 		/// </summary>
 		public static void UseDataBinding(this Form form, IBindingAccessor accessor)
 		{
-			accessor.InitializeDatabindind();
+			accessor.InitializeDatabinding();
 		}
 	}
 }

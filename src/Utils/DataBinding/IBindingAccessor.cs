@@ -9,6 +9,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils.DataBinding
 		/// <summary>
 		/// Adds the view's data and command bindings and pushes the first values.
 		/// </summary>
-		void InitializeDatabindind();
+		void InitializeDatabinding();
 	}
 }
