@@ -12,9 +12,8 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
 		/// </summary>
 		public static bool Unzip(string fileName, string sourceFolder, string destFolder)
 		{
-            bool errors = true;
+            bool success = true;
             string filePath = Path.Combine(sourceFolder, fileName);
-            string extractPath = destFolder;
 
             try
             {
@@ -24,7 +23,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
                     // Only the entry's file name is used, so files from different archive folders
                     // land side by side, and a later one overwrites an earlier one with the same
                     // name.
-                    string fullPath = Path.Combine(extractPath, entry.Name);
+                    string fullPath = Path.Combine(destFolder, entry.Name);
 
                     // Se l'elemento è un file, lo estraiamo
                     if (!string.IsNullOrEmpty(entry.Name))
@@ -49,9 +48,9 @@ namespace Pelritro.Jaltelio.Commissining.App.Utils
             catch (Exception ex)
             {
                 Console.WriteLine("Si è verificato un errore: " + ex.Message);
-                errors = false;
+                success = false;
             }
-            return errors;
+            return success;
         }
     }
 }
