@@ -360,8 +360,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             bool success = !isOfflineMode;
 
 
-            bool FuncResult = true;
-
             //specify the location stating from build solution
                 
             string url_db = "https://configdb.example/";//default
@@ -708,7 +706,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
 
                     return true;
                 }
-                catch (Exception EError)
+                catch (Exception)
                 {
                     string msg = Locale.Translations["msg38"];//"Sincronizzazione fallita. Riprovare piu' tardi.";
 
