@@ -468,7 +468,7 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
             }
 
 
-            var ret = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 WebClient client = new WebClient();
 
@@ -727,8 +727,6 @@ namespace Pelritro.Jaltelio.Commissining.App.Views
                     client.Dispose();
                 }
             });
-
-            return ret;
         }
 
         private static bool IsInsideFolder(string baseFolder, string fileName)
